@@ -1,0 +1,178 @@
+using System;
+
+
+
+
+
+
+using System.ComponentModel;
+
+
+
+
+using System.Resources;
+
+
+using System.Web;
+
+using Microsoft.EnterpriseManagement.Mom.Connector.V2;
+
+
+
+namespace MOMCRMConnector
+
+{
+    public class CrmForwarder
+    {
+        #region Enumeration PriorityCode
+        enum PriorityCode
+        {
+            High = 1,
+            Normal,
+            Low
+        }
+        #endregion
+
+        #region Members
+        private FrameworkBase m_mcf;
+        private AppSettingsLoader m_settings;
+        private CrmConnector m_crmConnector;
+        private Tracer m_tracer;
+        #endregion
+
+        #region Constructors
+        public CrmForwarder(FrameworkBase mcf, AppSettingsLoader settings, Tracer tracer)
+        {
+            m_mcf = mcf;
+            m_settings = settings;
+            m_tracer = tracer;
+            m_crmConnector = new CrmConnector(settings, m_tracer);
+        }
+        #endregion
+
+        public void ForwardNewAlerts(Alert[] alerts)
+        {
+            Guid[] anGuid = new Guid[alerts.Length];
+            int i = 0;
+            foreach (Alert alert in alerts)
+            {
+                CreateNewAlert(alert);
+                anGuid[i] = alerts[i].AckId;
+                i++;
+            }
+            m_mcf.AckData(new Guid(m_settings.McfRegistrationID), anGuid);
+        }
+
+        public void ForwardUpdatedAlerts(Alert[] alerts)
+        {
+            Guid[] anGuid = new Guid[alerts.Length];
+            int i = 0;
+            foreach (Alert alert in alerts)
+            {
+                UpdateAlert(alert);
+                anGuid[i] = alerts[i].AckId;
+                i++;
+            }
+            m_mcf.AckData(new Guid(m_settings.McfRegistrationID), anGuid);
+        }
+
+        public void CreateNewAlert(Alert alert)
+        {
+            try
+            {
+                ComputerMapping compM = m_settings.ComputerMapping.GetMappingForComputer(alert.ComputerName);
+                if (compM == null)
+                    return;
+
+                string accId = m_crmConnector.GetAccountId(compM.AccountName, compM.AccountZip);
+                if (accId == null || accId == String.Empty)
+                {
+                    accId = m_crmConnector.CreateAccount(compM.AccountName, compM.AccountZip);
+                }
+
+                string subjId = m_crmConnector.GetSubjectId(alert.Name);
+                if (subjId == null || subjId == String.Empty)
+                {
+                    string parSubjId = m_crmConnector.GetSubjectId(m_settings.RootSubject);
+                    if (parSubjId == null || parSubjId == String.Empty)
+                    {
+                        parSubjId = m_crmConnector.CreateSubject(m_settings.RootSubject, null);
+                    }
+                    subjId = m_crmConnector.CreateSubject(alert.Name, parSubjId);
+                }
+
+                string contractId = m_crmConnector.GetContractId(compM.ContractId);
+                string contractLineId = "";
+                if (contractId != null && contractId != String.Empty)
+                {
+                    contractLineId = m_crmConnector.GetContractLineId(contractId, compM.ContractLine);
+                }
+
+                string title = alert.ComputerName + " " + alert.Name;
+                int priorityCode = Convert.ToInt32(GetPriorityCodeFromSeverity(alert.Severity));
+                int caseOriginCode = m_settings.IncidentOriginIndex;
+                m_crmConnector.CreateCase(alert, alert.AlertId.ToString("B"), title, priorityCode, caseOriginCode, alert.Description, accId, subjId, contractId, contractLineId);
+            }
+            catch (System.Web.Services.Protocols.SoapException soapEx)
+            {
+                ErrorManager.LogError(ErrorManager.ErrorType.WARNING, "Error while creating the Case in the CRM : " + soapEx.Message.ToString() + " " + soapEx.Detail.OuterXml + " Source: " + soapEx.Source, m_tracer);
+            }
+            catch (Exception ex)
+            {
+                ErrorManager.LogError(ErrorManager.ErrorType.WARNING, "Error while creating the Case in the CRM : " + ex.Message.ToString(), m_tracer);
+            }
+        }
+
+        public void UpdateAlert(Alert alert)
+        {
+            try
+            {
+                int alertResState = Convert.ToInt32(alert.ResolutionState);
+                string caseId = alert.AlertId.ToString("B");
+                if (m_settings.CancelledResolutionStates.IndexOf(alertResState.ToString()) != -1)
+                {
+                    if (m_crmConnector.IsCaseActive(caseId))
+                    {
+                        int caseOriginCode = m_settings.IncidentOriginArchiveIndex;
+                        m_crmConnector.CancelCase(caseId, caseOriginCode);
+                    }
+                }
+                else if (m_settings.ResolvedResolutionStates.IndexOf(alertResState.ToString()) != -1)
+                {
+                    if (m_crmConnector.IsCaseActive(caseId))
+                    {
+                        m_crmConnector.ResolveCase(caseId);
+                    }
+                }
+                else if (alertResState == Convert.ToInt32(m_settings.ResolutionState))
+                {
+                    if (m_crmConnector.IsCaseCancelled(caseId))
+                    {
+                        int caseOriginCode = m_settings.IncidentOriginIndex;
+                        m_crmConnector.ReactivateCase(caseId, caseOriginCode);
+                    }
+                }
+            }
+            catch (System.Web.Services.Protocols.SoapException soapEx)
+            {
+                ErrorManager.LogError(ErrorManager.ErrorType.WARNING, "Error while updating the Case in the CRM : " + soapEx.Message.ToString() + " " + soapEx.Detail.OuterXml + " Source: " + soapEx.Source, m_tracer);
+            }
+            catch (Exception ex)
+            {
+                ErrorManager.LogError(ErrorManager.ErrorType.WARNING, "Error while updating the Case in the CRM : " + ex.Message.ToString(), m_tracer);
+            }
+        }
+
+        private CrmForwarder.PriorityCode GetPriorityCodeFromSeverity(Severity severity)
+        {
+            if (Severity.Critical == severity || Severity.Error == severity || Severity.Warning == severity)
+                return CrmForwarder.PriorityCode.High;
+            else if (Severity.Information == severity || Severity.FailureAudit == severity)
+                return CrmForwarder.PriorityCode.Normal;
+            else if (Severity.Success == severity || Severity.SuccessAudit == severity)
+                return CrmForwarder.PriorityCode.Low;
+            else
+                return CrmForwarder.PriorityCode.Low;
+        }
+    }
+}
