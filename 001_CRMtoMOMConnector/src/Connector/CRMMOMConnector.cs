@@ -354,18 +354,18 @@ namespace CRMtoMOMConnector.Connector
 					// status reason and owner fields change.
 					switch(incidentStatusCode)
 					{
-						case (int)StatusCode.StatusInProgress:
+						case (int)StatusCode.InProgress:
 							update.ResolutionStateUseExisting = false;
 							update.ResolutionState = Byte.Parse(connectorSettingManager.GetValue("CRMtoMOM","AcknowledgeResolutionState"));;
 							break;
-						case (int)StatusCode.StatusSolved:
+						case (int)StatusCode.ProblemSolved:
 							update.ResolutionStateUseExisting = false;
 							update.ResolutionState = Byte.Parse(connectorSettingManager.GetValue("CRMtoMOM","ResolvedResolutionState"));;
 							update.CustomField3UseExisting = false;
 							// For solved cases, CustomField3 also records the owner's name.
 							update.CustomField3 = getUserFullNameByID(ownerId);
 							break;
-						case (int)StatusCode.StatusCancelled:
+						case (int)StatusCode.Canceled:
 							update.ResolutionStateUseExisting = false;
 							update.ResolutionState = Byte.Parse(connectorSettingManager.GetValue("CRMtoMOM","CanceledResolutionState"));;
 							break;				
@@ -522,7 +522,7 @@ namespace CRMtoMOMConnector.Connector
 						AlertUpdate update = CreateAndInitUpdateAlert(incidentID);
 						int activitytypecode = int.Parse(actObject.SelectNodes(@".//activitytypecode")[0].InnerText);
 						// Fax activities still update the alert, but add no history entry.
-						if(activitytypecode != (int) ActivityObjectType.ObjTypeFax)
+						if(activitytypecode != (int) ActivityObjectType.FAX)
 						{						
 							AlertHistoryInsert history = CreateAndInitAlertHistoryInsert(incidentID);
 							history.CommentUseExisting = false;

@@ -15,6 +15,20 @@ namespace CRMtoMOMConnector.Facades
 		Guid MOMRegistrationID;
 		private ConnectorServiceV2 MyMOMConnector;
 		
+		/// <summary>
+		/// Sets the endpoint and, when the stored forwardee id is empty, registers the connector and
+		/// hands the new id back.
+		/// </summary>
+		public MOMConnector(string _MOMWebServiceV2URL, string _forwardeeName, ref string _registrationGuid)
+		{
+			InitConnector(_MOMWebServiceV2URL);
+			if(_registrationGuid == null || _registrationGuid == "")
+			{
+				_registrationGuid = RegisterMCF(_forwardeeName).ToString();
+			}
+			MOMRegistrationID = new Guid(_registrationGuid);
+		}
+
 		/***	Functions for MOM Connector	***/
 		private void InitConnector(string _MOMWebServiceV2URL)
 		{

@@ -6,6 +6,132 @@ using System.Web.Services.Protocols;
 
 namespace CRMtoMOMConnector.Proxy 
 {
+[System.Diagnostics.DebuggerStepThroughAttribute()]
+[System.ComponentModel.DesignerCategoryAttribute("code")]
+[System.Web.Services.WebServiceBindingAttribute(Name="ConnectorServiceV2Soap", Namespace="http://www.microsoft.com/EnterpriseManagement/Mom/Connector/V2")]
+public class ConnectorServiceV2 : System.Web.Services.Protocols.SoapHttpClientProtocol {
+    
+    public ConnectorServiceV2() {
+        this.Url = "http://localhost/ConnectorServiceV2.asmx";
+    }
+    
+    [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://www.microsoft.com/EnterpriseManagement/Mom/Connector/V2/Setup", RequestNamespace="http://www.microsoft.com/EnterpriseManagement/Mom/Connector/V2", ResponseNamespace="http://www.microsoft.com/EnterpriseManagement/Mom/Connector/V2", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
+    public System.Guid Setup(ForwardeeInfo forwardeeInfo) {
+        object[] results = this.Invoke("Setup", new object[] {
+                    forwardeeInfo});
+        return ((System.Guid)(results[0]));
+    }
+    
+    [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://www.microsoft.com/EnterpriseManagement/Mom/Connector/V2/Initialize", RequestNamespace="http://www.microsoft.com/EnterpriseManagement/Mom/Connector/V2", ResponseNamespace="http://www.microsoft.com/EnterpriseManagement/Mom/Connector/V2", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
+    public void Initialize(System.Guid forwardeeId, DataChanges changeFlags) {
+        this.Invoke("Initialize", new object[] {
+                    forwardeeId,
+                    changeFlags});
+    }
+    
+    [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://www.microsoft.com/EnterpriseManagement/Mom/Connector/V2/Uninitialize", RequestNamespace="http://www.microsoft.com/EnterpriseManagement/Mom/Connector/V2", ResponseNamespace="http://www.microsoft.com/EnterpriseManagement/Mom/Connector/V2", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
+    public void Uninitialize(System.Guid forwardeeId, DataChanges changeFlags) {
+        this.Invoke("Uninitialize", new object[] {
+                    forwardeeId,
+                    changeFlags});
+    }
+    
+    [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://www.microsoft.com/EnterpriseManagement/Mom/Connector/V2/UpdateAlerts", RequestNamespace="http://www.microsoft.com/EnterpriseManagement/Mom/Connector/V2", ResponseNamespace="http://www.microsoft.com/EnterpriseManagement/Mom/Connector/V2", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
+    public UpdateAlertsResults UpdateAlerts(System.Guid forwardeeId, AlertUpdate[] alertUpdates) {
+        object[] results = this.Invoke("UpdateAlerts", new object[] {
+                    forwardeeId,
+                    alertUpdates});
+        return ((UpdateAlertsResults)(results[0]));
+    }
+    
+    [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://www.microsoft.com/EnterpriseManagement/Mom/Connector/V2/InsertAlerts", RequestNamespace="http://www.microsoft.com/EnterpriseManagement/Mom/Connector/V2", ResponseNamespace="http://www.microsoft.com/EnterpriseManagement/Mom/Connector/V2", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
+    public void InsertAlerts(System.Guid forwardeeId, AlertInsert[] alertInserts) {
+        this.Invoke("InsertAlerts", new object[] {
+                    forwardeeId,
+                    alertInserts});
+    }
+    
+    [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://www.microsoft.com/EnterpriseManagement/Mom/Connector/V2/Cleanup", RequestNamespace="http://www.microsoft.com/EnterpriseManagement/Mom/Connector/V2", ResponseNamespace="http://www.microsoft.com/EnterpriseManagement/Mom/Connector/V2", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
+    public void Cleanup(System.Guid forwardeeId) {
+        this.Invoke("Cleanup", new object[] {
+                    forwardeeId});
+    }
+}
+
+[System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.microsoft.com/EnterpriseManagement/Mom/Connector/V2")]
+public class ForwardeeInfo {
+    
+    public string ForwardeeName;
+}
+
+[System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.microsoft.com/EnterpriseManagement/Mom/Connector/V2")]
+public class AlertUpdate {
+    
+    public System.Guid AlertId;
+    
+    public byte ResolutionState;
+    
+    public bool ResolutionStateUseExisting;
+    
+    public string CustomField1;
+    
+    public bool CustomField1UseExisting;
+    
+    public string CustomField2;
+    
+    public bool CustomField2UseExisting;
+    
+    public string CustomField3;
+    
+    public bool CustomField3UseExisting;
+    
+    public string TicketID;
+    
+    public bool TicketIDUseExisting;
+    
+    public AlertHistoryInsert[] AlertHistory;
+}
+
+[System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.microsoft.com/EnterpriseManagement/Mom/Connector/V2")]
+public class AlertHistoryInsert {
+    
+    public System.Guid AlertId;
+    
+    public string Comment;
+    
+    public bool CommentUseExisting;
+}
+
+[System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.microsoft.com/EnterpriseManagement/Mom/Connector/V2")]
+public class AlertInsert {
+    
+    public string Name;
+    
+    public string ComputerName;
+    
+    public string Description;
+    
+    public Severity Severity;
+}
+
+[System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.microsoft.com/EnterpriseManagement/Mom/Connector/V2")]
+public class UpdateAlertsResults {
+    
+    public FailedUpdatedAlert[] FailedUpdatedAlerts;
+}
+
+[System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.microsoft.com/EnterpriseManagement/Mom/Connector/V2")]
+public class FailedUpdatedAlert {
+    
+    public System.Guid AlertId;
+    
+    public AlertUpdateError Error;
+}
+
+[System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.microsoft.com/EnterpriseManagement/Mom/Connector/V2")]
+public class DiscoveryEvent {
+}
+
 /// <summary>
 /// Every type here is serialized into this XML namespace, so renaming a class or field changes the
 /// wire format the monitoring web service expects.
