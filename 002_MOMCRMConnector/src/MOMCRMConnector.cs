@@ -65,7 +65,7 @@ namespace MOMCRMConnector
                     m_tracer = new Tracer();
                 }
                 m_tracer.isTracingEnabled = AppSettingsLoader.GetInstance().IsTracingEnabled;
-                m_tracer.tracingPath = AppSettingsLoader.GetInstance().FileTracingPath;
+                m_tracer.tracingPath = AppSettingsLoader.GetInstance().TraceFilePath;
 
                 if (!File.Exists(Process.GetCurrentProcess().MainModule.FileName + ".config"))
                 {

@@ -8,7 +8,6 @@ namespace MOMCRMConnector
 	using System.ServiceProcess;
 	using System.Configuration.Install;
 
-	using MOMCRMConnector;
 	using Microsoft.EnterpriseManagement.Mom.Connector.V2;
 	using System.Web.Services.Protocols;
 

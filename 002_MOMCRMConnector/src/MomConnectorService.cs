@@ -3,7 +3,6 @@ namespace MOMCRMConnector
 	using System;
 	using System.ServiceProcess;
 	using System.ComponentModel;
-	using MOMCRMConnector;
 	using Microsoft.EnterpriseManagement.Mom.Connector.V2;
 
 

@@ -2,7 +2,6 @@ namespace MOMCRMConnector
 {
 	using System;
 	using System.Globalization;
-	using MOMCRMConnector;
 
 	using Microsoft.EnterpriseManagement.Mom.Connector.V2;
 

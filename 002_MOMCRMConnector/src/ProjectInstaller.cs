@@ -5,7 +5,6 @@ namespace MOMCRMConnector
 	using System.Collections;
 	using System.Configuration.Install;
 	using System.ServiceProcess;
-	using MOMCRMConnector;
 	using Microsoft.EnterpriseManagement.Mom.Connector.V2;
 	using Microsoft.Win32;
 

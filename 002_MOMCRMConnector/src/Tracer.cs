@@ -19,6 +19,14 @@ namespace MOMCRMConnector
         // the registry path holding the trace flag	
 		private const string regPath = @"Software\MOMCRMConnector";
 
+		public bool isTracingEnabled { get { return m_shouldTrace; } set { m_shouldTrace = value; } }
+		public string tracingPath { get { return m_filePath; } set { m_filePath = value; } }
+
+		/// <summary>Constructor for a tracer that its owner configures.</summary>
+		public Tracer()
+		{
+		}
+
 		/// <summary>Constructor</summary>
 		public Tracer(AppSettingsLoader settings)
 		{

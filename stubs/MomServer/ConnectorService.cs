@@ -27,6 +27,8 @@ namespace MomServer
             data.Load(dataFile);
             names = new XmlNamespaceManager(data.NameTable);
             names.AddNamespace("m", Ns);
+            foreach (XmlElement alert in data.SelectNodes("/MomServer/Alerts/m:Alert[not(m:AckId)]", names))
+                Field(alert, "AckId").InnerText = Guid.NewGuid().ToString();
             listener.Prefixes.Add("http://localhost:" + port + "/");
         }
 
@@ -104,7 +106,27 @@ namespace MomServer
             switch (call.LocalName)
             {
                 case "Setup":
-                    return "<SetupResult>" + Setup(Param(call, "ForwardeeName")) + "</SetupResult>";
+                    return "<SetupResult>" + Setup(Param(call, "ForwardeeName"), Param(call, "resolutionState")) + "</SetupResult>";
+                case "GetGlobalConfig":
+                    return "<GetGlobalConfigResult>" + data.SelectSingleNode("/MomServer/Version").OuterXml
+                        + data.SelectSingleNode("/MomServer/ResolutionStates").OuterXml + "</GetGlobalConfigResult>";
+                case "GetData":
+                    return "<GetDataResult>" + GetData(Connector(call), Param(call, "changeFlags"), int.Parse(Param(call, "maxCount"))) + "</GetDataResult>";
+                case "SetBookmark":
+                    Field(Connector(call), "Bookmark", "").InnerText = Param(call, "bookmark");
+                    break;
+                case "AckData":
+                    connector = Connector(call);
+                    foreach (XmlNode ackId in call.SelectNodes(".//*[local-name()='ackIds']/*"))
+                    {
+                        XmlNode alert = data.SelectSingleNode("/MomServer/Alerts/m:Alert[m:AckId='" + ackId.InnerText + "']/m:AlertId", names);
+                        if (alert != null)
+                            Acked(connector, alert.InnerText).InnerText = ackId.InnerText;
+                    }
+                    break;
+                case "ReportRunning":
+                    Field(Connector(call), "LastRunning", "").InnerText = Param(call, "time");
+                    break;
                 case "Initialize":
                     connector = Connector(call);
                     if (connector["Initialized"].InnerText == "true")
@@ -146,8 +168,11 @@ namespace MomServer
             return connector;
         }
 
-        /// <summary>A new id for a new name; an empty id when the name is already registered.</summary>
-        private Guid Setup(string name)
+        /// <summary>
+        /// A new id for a new name, its resolution state (if given) added to the server's states with
+        /// the connector's name; an empty id when the name is already registered.
+        /// </summary>
+        private Guid Setup(string name, string resolutionState)
         {
             foreach (XmlNode registered in data.SelectNodes("/MomServer/Connectors/Connector/Name"))
                 if (registered.InnerText == name)
@@ -156,16 +181,59 @@ namespace MomServer
             XmlElement connector = data.CreateElement("Connector");
             connector.InnerXml = "<Id>" + id + "</Id><Name>" + SecurityElement.Escape(name) + "</Name><Initialized>false</Initialized>";
             data.SelectSingleNode("/MomServer/Connectors").AppendChild(connector);
+            if (resolutionState != null)
+            {
+                XmlElement state = data.CreateElement("ResolutionState");
+                state.InnerXml = "<Id>" + resolutionState + "</Id><Name>" + SecurityElement.Escape(name) + "</Name>";
+                data.SelectSingleNode("/MomServer/ResolutionStates").AppendChild(state);
+            }
             data.Save(dataFile);
             return id;
         }
 
-        private XmlElement Field(XmlElement parent, string name)
+        private XmlElement Field(XmlElement parent, string name, string ns = Ns)
         {
-            XmlElement field = parent[name, Ns];
+            XmlElement field = parent[name, ns];
             if (field == null)
-                field = (XmlElement)parent.AppendChild(data.CreateElement(name, Ns));
+                field = (XmlElement)parent.AppendChild(data.CreateElement(name, ns));
             return field;
+        }
+
+        /// <summary>The AckId of the alert's version that this connector acknowledged last.</summary>
+        private XmlElement Acked(XmlElement connector, string alertId)
+        {
+            XmlElement ack = (XmlElement)connector.SelectSingleNode("Ack[@AlertId='" + alertId + "']");
+            if (ack == null)
+            {
+                ack = (XmlElement)connector.AppendChild(data.CreateElement("Ack"));
+                ack.SetAttribute("AlertId", alertId);
+            }
+            return ack;
+        }
+
+        /// <summary>
+        /// New alerts: those this connector has not acknowledged; updated alerts: those changed by
+        /// another party since it acknowledged them. At most maxCount of each, none changed before the bookmark.
+        /// </summary>
+        private string GetData(XmlElement connector, string changeFlags, int maxCount)
+        {
+            if (connector["Initialized"].InnerText != "true")
+                throw new Exception("Forwardee id: " + connector["Id"].InnerText + " is not initialized.");
+            StringBuilder newAlerts = new StringBuilder(), updatedAlerts = new StringBuilder();
+            int newCount = 0, updatedCount = 0;
+            XmlNode bookmark = connector["Bookmark"];
+            foreach (XmlElement alert in data.SelectNodes("/MomServer/Alerts/m:Alert", names))
+            {
+                XmlElement modified = alert["TimeLastModified", Ns];
+                if (bookmark != null && modified != null && XmlConvert.ToDateTime(modified.InnerText, XmlDateTimeSerializationMode.Local) < XmlConvert.ToDateTime(bookmark.InnerText, XmlDateTimeSerializationMode.Local))
+                    continue;
+                XmlElement ack = (XmlElement)connector.SelectSingleNode("Ack[@AlertId='" + alert["AlertId", Ns].InnerText + "']");
+                if (ack == null && changeFlags.Contains("NewAlerts") && newCount++ < maxCount)
+                    newAlerts.Append(alert.OuterXml);
+                else if (ack != null && ack.InnerText != Field(alert, "AckId").InnerText && changeFlags.Contains("UpdatedAlerts") && updatedCount++ < maxCount)
+                    updatedAlerts.Append(alert.OuterXml);
+            }
+            return "<NewAlerts>" + newAlerts + "</NewAlerts><UpdatedAlerts>" + updatedAlerts + "</UpdatedAlerts>";
         }
 
         /// <summary>Marks the alert changed by this connector: a new AckId that only the others have not acknowledged.</summary>
@@ -174,6 +242,8 @@ namespace MomServer
             Field(alert, "TimeLastModified").InnerText = Now();
             Field(alert, "ModifiedBy").InnerText = connector["Name"].InnerText;
             Field(alert, "AckId").InnerText = Guid.NewGuid().ToString();
+            if (connector.SelectSingleNode("Ack[@AlertId='" + alert["AlertId", Ns].InnerText + "']") != null)
+                Acked(connector, alert["AlertId", Ns].InnerText).InnerText = alert["AckId", Ns].InnerText;
         }
 
         /// <summary>Applies each field whose UseExisting is false; returns the failed updates.</summary>
