@@ -45,6 +45,9 @@ namespace MOMCRMConnector
 		//The tracer.
 		private Tracer m_tracer;	
 
+		//Whether the monitoring is on: a poll that runs while it is stopped does not re-enable the timer.
+		private bool m_monitoring = false;
+
 		//The kind of alerts to take in account by the connector:
 		//  - New alerts
 		//  - Updated alerts
@@ -234,6 +237,7 @@ namespace MOMCRMConnector
 				{
 					// Enabling a running timer again is harmless, so this check only decides
 					// whether to log the INFO message.
+					m_monitoring = true;
 					if(!m_timer.Enabled)
 					{
 						m_timer.Enabled = true;
@@ -265,6 +269,7 @@ namespace MOMCRMConnector
 		public void StopMonitoring()
 		{			
 			//Stop the monitoring			
+			m_monitoring = false;
 			if(m_timer.Enabled == true)
 			{			
 				// StopMonitoring is idempotent, so the destructor, OnStop and
@@ -317,8 +322,8 @@ namespace MOMCRMConnector
                     "Error while getting the alerts : " + exc.Message.ToString(), m_tracer);
 			}
 
-            // reenable timer
-            m_timer.Enabled = true;
+            // reenable timer, unless the monitoring was stopped during this poll
+            m_timer.Enabled = m_monitoring;
 
 		}//end public void OnTimer(object sender, ElapsedEventArgs e)
 

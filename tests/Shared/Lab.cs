@@ -18,14 +18,14 @@ public class Lab : IDisposable
     private readonly ConnectorService server;
 
     /// <param name="alerts">Alert elements (see AlertXml) for the data file.</param>
-    public Lab(string alerts = "", string resolutionStates = "<ResolutionState><Id>0</Id><Name>New</Name></ResolutionState>")
+    public Lab(string alerts = "", string resolutionStates = "<ResolutionState><Id>0</Id><Name>New</Name></ResolutionState>", string connectors = "", string version = "5.0.2911.0")
     {
         Directory.CreateDirectory(Root);
         Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(Root, "eventlog"));
         Record("systemuser", UserId, "<domainname>" + Environment.UserName + "</domainname><fullname>Ada Lovelace</fullname>");
         DataFile = Path.Combine(Root, "mom.xml");
-        File.WriteAllText(DataFile, "<MomServer><Version>5.0.2911.0</Version><ResolutionStates>" + resolutionStates
-            + "</ResolutionStates><Connectors/><Alerts>" + alerts + "</Alerts></MomServer>");
+        File.WriteAllText(DataFile, "<MomServer><Version>" + version + "</Version><ResolutionStates>" + resolutionStates
+            + "</ResolutionStates><Connectors>" + connectors + "</Connectors><Alerts>" + alerts + "</Alerts></MomServer>");
         TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         Port = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -52,12 +52,18 @@ public class Lab : IDisposable
 
     public XmlDocument Data()
     {
+        return Load(DataFile);
+    }
+
+    /// <summary>Loads an XML file that another thread may be writing.</summary>
+    public static XmlDocument Load(string file)
+    {
         for (int tries = 0; ; tries++)
         {
             try
             {
                 XmlDocument doc = new XmlDocument();
-                doc.LoadXml(File.ReadAllText(DataFile));
+                doc.LoadXml(File.ReadAllText(file));
                 return doc;
             }
             catch (XmlException)
