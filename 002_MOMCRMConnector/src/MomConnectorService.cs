@@ -67,6 +67,7 @@ namespace MOMCRMConnector
         {
             this.components = new System.ComponentModel.Container();
             this.ServiceName = "MOMCRMConnector";
+            this.CanPauseAndContinue = true;
         }
 
         /// <summary> 

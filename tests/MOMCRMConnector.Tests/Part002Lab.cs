@@ -75,8 +75,8 @@ public class Part002Lab : Lab
     public class Service : MomConnectorService
     {
         public void StartNow() { OnStart(new string[0]); }
-        public void PauseNow() { OnPause(); }
-        public void ContinueNow() { OnContinue(); }
+        public void PauseNow() { if (CanPauseAndContinue) OnPause(); }
+        public void ContinueNow() { if (CanPauseAndContinue) OnContinue(); }
         public void StopNow() { OnStop(); }
     }
 }
