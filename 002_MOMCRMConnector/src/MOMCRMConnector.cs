@@ -67,7 +67,7 @@ namespace MOMCRMConnector
                 m_tracer.isTracingEnabled = AppSettingsLoader.GetInstance().IsTracingEnabled;
                 m_tracer.tracingPath = AppSettingsLoader.GetInstance().TraceFilePath;
 
-                if (!File.Exists(Process.GetCurrentProcess().MainModule.FileName + ".config"))
+                if (!File.Exists(typeof(AppSettingsLoader).Assembly.Location + ".config"))
                 {
                     str = "The MOM Connector CRM is configured.";
                     base.EventLog.WriteEntry(str, EventLogEntryType.Error);
