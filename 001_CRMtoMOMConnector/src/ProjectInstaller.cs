@@ -56,13 +56,13 @@ namespace CRMtoMOMConnector
 
 		/// <summary>
 		/// Unregisters the connector from the monitoring server before files are removed, using the
-		/// settings file left by installation.
+		/// settings file that the connector reads and saves its ForwardeeID in.
 		/// </summary>
 		protected override void OnBeforeUninstall(System.Collections.IDictionary savedState) 
 		{
 			//Clean Up Security settings on MOM server.
 
-			string ConfigFile_Path_token = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData); 
+			string ConfigFile_Path_token = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles); 
 			string strConfigFile  = ConfigFile_Path_token + @"\MOMCRMConnector\CRMMOMConnectorConfig.xml";
 			// Without the settings file there is nothing to unregister, and the method returns
 			// without calling the base uninstall step.
@@ -70,7 +70,7 @@ namespace CRMtoMOMConnector
 			{
 				AppSettingManager objAppSettingManager = new AppSettingManager(strConfigFile);
 				Proxy.ConnectorServiceV2 MOMWebService = new Proxy.ConnectorServiceV2();
-				MOMWebService.Url = objAppSettingManager.GetValue("CRMtoMOM", "MOMServerURL");
+				MOMWebService.Url = Connector.CRMMOMConnector.VerifyMOMURL(objAppSettingManager.GetValue("CRMtoMOM", "MOMServerURL"));
 				// The call runs as the account doing the uninstall.
 				MOMWebService.Credentials = System.Net.CredentialCache.DefaultCredentials;
 			

@@ -72,6 +72,12 @@ namespace MomServer
 
         private void Answer(HttpListenerContext context)
         {
+            if (!string.Equals(context.Request.Url.AbsolutePath, "/ConnectorServiceV2.asmx", StringComparison.OrdinalIgnoreCase))
+            {
+                context.Response.StatusCode = 404;
+                context.Response.Close();
+                return;
+            }
             string body;
             try
             {
@@ -138,6 +144,12 @@ namespace MomServer
                     break;
                 case "UpdateAlerts":
                     return "<UpdateAlertsResult><FailedUpdatedAlerts>" + UpdateAlerts(Connector(call), call) + "</FailedUpdatedAlerts></UpdateAlertsResult>";
+                case "Cleanup":
+                    connector = Connector(call);
+                    if (connector["Initialized"].InnerText == "true")
+                        throw new Exception("Already initialized.");
+                    connector.ParentNode.RemoveChild(connector);
+                    break;
                 case "InsertAlerts":
                     InsertAlerts(Connector(call), call);
                     break;

@@ -11,7 +11,7 @@ public class Part001Lab : Lab
     public static readonly string SettingsFile = InstallFolder + "\\CRMMOMConnectorConfig.xml";
     public static readonly string TraceFile = InstallFolder + "\\logCRMMOM.txt";
 
-    public Part001Lab(string alerts = "") : base(alerts)
+    public Part001Lab(string alerts = "", string connectors = "") : base(alerts, connectors: connectors)
     {
         // Connectors of earlier tests write their ForwardeeID back when finalized.
         GC.Collect();

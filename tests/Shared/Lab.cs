@@ -101,6 +101,15 @@ public class Lab : IDisposable
         if (on) key.SetValue("Trace", 1); else key.DeleteValue("Trace", false);
     }
 
+    /// <summary>Runs Mono's installutil.exe, found beside its class library, with /u on the assembly; returns its exit code.</summary>
+    public static int Uninstall(string assembly)
+    {
+        string installUtil = Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location), "installutil.exe");
+        System.Diagnostics.Process process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", installUtil + " /u " + assembly) { UseShellExecute = false });
+        process.WaitForExit();
+        return process.ExitCode;
+    }
+
     public static void WaitFor(Func<bool> condition)
     {
         for (int i = 0; i < 300 && !condition(); i++)

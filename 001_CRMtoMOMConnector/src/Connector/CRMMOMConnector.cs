@@ -808,7 +808,7 @@ namespace CRMtoMOMConnector.Connector
 			}
 		}
 
-		private string VerifyMOMURL(string url)
+		internal static string VerifyMOMURL(string url)
 		{
 			string fullURL = url;
 			if (fullURL.StartsWith("http://") || fullURL.StartsWith("HTTP://"))
