@@ -235,9 +235,9 @@ namespace MOMCRMConnector
 				//If the connector is initialized.
 				if (m_settings.IsInitialized)
 				{
+					m_monitoring = true;
 					// Enabling a running timer again is harmless, so this check only decides
 					// whether to log the INFO message.
-					m_monitoring = true;
 					if(!m_timer.Enabled)
 					{
 						m_timer.Enabled = true;
