@@ -109,10 +109,12 @@ namespace MomServer
         private string Invoke(XmlElement call)
         {
             XmlElement connector;
+            string result = "";
             switch (call.LocalName)
             {
                 case "Setup":
-                    return "<SetupResult>" + Setup(Param(call, "ForwardeeName"), Param(call, "resolutionState")) + "</SetupResult>";
+                    result = "<SetupResult>" + Setup(Param(call, "ForwardeeName"), Param(call, "resolutionState")) + "</SetupResult>";
+                    break;
                 case "GetGlobalConfig":
                     return "<GetGlobalConfigResult>" + data.SelectSingleNode("/MomServer/Version").OuterXml
                         + data.SelectSingleNode("/MomServer/ResolutionStates").OuterXml + "</GetGlobalConfigResult>";
@@ -143,7 +145,8 @@ namespace MomServer
                     Connector(call)["Initialized"].InnerText = "false";
                     break;
                 case "UpdateAlerts":
-                    return "<UpdateAlertsResult><FailedUpdatedAlerts>" + UpdateAlerts(Connector(call), call) + "</FailedUpdatedAlerts></UpdateAlertsResult>";
+                    result = "<UpdateAlertsResult><FailedUpdatedAlerts>" + UpdateAlerts(Connector(call), call) + "</FailedUpdatedAlerts></UpdateAlertsResult>";
+                    break;
                 case "Cleanup":
                     connector = Connector(call);
                     if (connector["Initialized"].InnerText == "true")
@@ -157,7 +160,7 @@ namespace MomServer
                     throw new Exception("Unknown operation " + call.LocalName + ".");
             }
             data.Save(dataFile);
-            return "";
+            return result;
         }
 
         private static string Param(XmlElement call, string name)
@@ -199,7 +202,6 @@ namespace MomServer
                 state.InnerXml = "<Id>" + resolutionState + "</Id><Name>" + SecurityElement.Escape(name) + "</Name>";
                 data.SelectSingleNode("/MomServer/ResolutionStates").AppendChild(state);
             }
-            data.Save(dataFile);
             return id;
         }
 
