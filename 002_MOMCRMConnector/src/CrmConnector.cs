@@ -464,7 +464,7 @@ namespace MOMCRMConnector
                     {
                         xmlElementToAdd = "<" + afm.CRMField + ">";
                         string momFieldVal = Utilities.GetAdvancedField(alert, afm.MOMField);
-                        xmlElementToAdd += momFieldVal != null ? System.Security.SecurityElement.Escape(momFieldVal) : "";
+                        xmlElementToAdd += momFieldVal != null ? momFieldVal : "";
                         xmlElementToAdd += "</" + afm.CRMField + ">";
                         res += xmlElementToAdd;
                     }

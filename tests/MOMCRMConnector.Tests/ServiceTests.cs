@@ -72,7 +72,7 @@ public class ServiceTests
             Assert.Equal("C: is full", lab.Field("incident", first, "description"));
             Assert.Equal("1", lab.Field("incident", first, "prioritycode"));
             Assert.Equal("4", lab.Field("incident", first, "caseorigincode"));
-            Assert.Equal("<![CDATA[Disk]]>", lab.Field("incident", first, "new_source"));
+            Assert.Equal("Disk", lab.Field("incident", first, "new_source"));
             string subject = lab.Field("incident", first, "subjectid");
             Assert.Equal("Disk full", lab.Field("subject", subject, "title"));
             Assert.Equal("Monitoring", lab.Field("subject", lab.Field("subject", subject, "parentsubject"), "title"));
