@@ -115,12 +115,12 @@ namespace MOMCRMConnector
 			foreach (string entry in List(config, "ComputerMapping"))
 			{
 				string[] computer = entry.Split('=');
-				string[] fields = (computer[computer.Length - 1] + "|||").Split('|');
 				if (computer.Length != 2)
 				{
 					m_invalid += "ComputerMapping " + entry + " is not COMPUTER=AccountName|AccountZip|ContractNumber|ContractLine. ";
 					continue;
 				}
+				string[] fields = (computer[1] + "|||").Split('|');
 				ComputerMapping mapping = new ComputerMapping();
 				mapping.AccountName = fields[0];
 				mapping.AccountZip = fields[1];
