@@ -59,8 +59,7 @@ public class Part002Lab : Lab
     {
         string file = Path.Combine(CrmFolder, entity, "{" + new Guid(id) + "}.xml");
         if (!File.Exists(file)) return null;
-        XmlDocument record = new XmlDocument();
-        record.Load(file);
+        XmlDocument record = Load(file);
         XmlNode node = record.DocumentElement[field];
         return node == null ? null : node.InnerText;
     }
