@@ -160,9 +160,9 @@ public class Utilities
         // Only trailing spaces are trimmed, and null is passed through unchanged.
         value = RemoveEndSpace(value);
                       
-        // The value is wrapped in CDATA for XML. A null value becomes "<![CDATA[]]>", and a value
-        // containing "]]>" ends the section early.
-        value = "<![CDATA[" + value + "]]>";
+        // The value is wrapped in CDATA for XML. A null value becomes "<![CDATA[]]>", and each "]]>"
+        // in the value is split across two sections, so the section never ends early.
+        value = "<![CDATA[" + (value == null ? value : value.Replace("]]>", "]]]]><![CDATA[>")) + "]]>";
 
         return value;
     

@@ -1,4 +1,5 @@
 using System;
+using System.Xml;
 using Microsoft.EnterpriseManagement.Mom.Connector.V2;
 using MOMCRMConnector;
 using Xunit;
@@ -17,6 +18,10 @@ public class RuleTests
         Assert.Equal("<![CDATA[Inactive]]>", Utilities.GetAdvancedField(alert, "ProblemState"));
         Assert.Equal("<![CDATA[{12345678-1234-1234-1234-123456789012}]]>", Utilities.GetAdvancedField(alert, "RuleId"));
         Assert.Equal("<![CDATA[]]>", Utilities.GetAdvancedField(alert, "Component"));
+        alert.ComponentInstance = "if a[b[0]]>1 then fail";
+        XmlDocument field = new XmlDocument();
+        field.LoadXml("<new_source>" + Utilities.GetAdvancedField(alert, "ComponentInstance") + "</new_source>");
+        Assert.Equal("if a[b[0]]>1 then fail", field.DocumentElement.InnerText);
         Exception unknown = Assert.Throws<Exception>(() => Utilities.GetAdvancedField(alert, "Severity"));
         Assert.Equal("The property Severity doesn't exist in MOM !", unknown.Message);
     }
