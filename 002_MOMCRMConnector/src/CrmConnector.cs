@@ -85,7 +85,7 @@ namespace MOMCRMConnector
             }
             catch (System.Web.Services.Protocols.SoapException soapEx)
             {
-                ErrorManager.LogError(ErrorManager.ErrorType.ERROR, soapEx.Message + " " + soapEx.Detail.OuterXml + " Source: " + soapEx.Source, m_tracer);
+                ErrorManager.LogError(ErrorManager.ErrorType.ERROR, soapEx.Message + " " + soapEx.Detail?.OuterXml + " Source: " + soapEx.Source, m_tracer);
             }
             catch (Exception ex)
             {
@@ -114,7 +114,7 @@ namespace MOMCRMConnector
             }
             catch (System.Web.Services.Protocols.SoapException soapEx)
             {
-                ErrorManager.LogError(ErrorManager.ErrorType.ERROR, soapEx.Message + " " + soapEx.Detail.OuterXml + " Source: " + soapEx.Source, m_tracer);
+                ErrorManager.LogError(ErrorManager.ErrorType.ERROR, soapEx.Message + " " + soapEx.Detail?.OuterXml + " Source: " + soapEx.Source, m_tracer);
             }
             catch (Exception ex)
             {
@@ -152,7 +152,7 @@ namespace MOMCRMConnector
             }
             catch (System.Web.Services.Protocols.SoapException soapEx)
             {
-                ErrorManager.LogError(ErrorManager.ErrorType.ERROR, soapEx.Message + " " + soapEx.Detail.OuterXml + " Source: " + soapEx.Source, m_tracer);
+                ErrorManager.LogError(ErrorManager.ErrorType.ERROR, soapEx.Message + " " + soapEx.Detail?.OuterXml + " Source: " + soapEx.Source, m_tracer);
             }
             catch (Exception ex)
             {
@@ -183,7 +183,7 @@ namespace MOMCRMConnector
             }
             catch (System.Web.Services.Protocols.SoapException soapEx)
             {
-                ErrorManager.LogError(ErrorManager.ErrorType.ERROR, soapEx.Message + " " + soapEx.Detail.OuterXml + " Source: " + soapEx.Source, m_tracer);
+                ErrorManager.LogError(ErrorManager.ErrorType.ERROR, soapEx.Message + " " + soapEx.Detail?.OuterXml + " Source: " + soapEx.Source, m_tracer);
             }
             catch (Exception ex)
             {
@@ -230,11 +230,13 @@ namespace MOMCRMConnector
             }
             catch (System.Web.Services.Protocols.SoapException soapEx)
             {
-                ErrorManager.LogError(ErrorManager.ErrorType.ERROR, "Error while creating the case in the CRM.\n CaseXml :" + caseXml + "\n" + soapEx.Message + " " + soapEx.Detail.OuterXml + " Source: " + soapEx.Source, m_tracer);
+                ErrorManager.LogError(ErrorManager.ErrorType.ERROR, "Error while creating the case in the CRM.\n CaseXml :" + caseXml + "\n" + soapEx.Message + " " + soapEx.Detail?.OuterXml + " Source: " + soapEx.Source, m_tracer);
+                throw;
             }
             catch (Exception ex)
             {
                 ErrorManager.LogError(ErrorManager.ErrorType.ERROR, "Error while creating the case in the CRM.\n CaseXml :" + caseXml + "\n" + ex.Message.ToString(), m_tracer);
+                throw;
             }
         }
 
@@ -356,7 +358,7 @@ namespace MOMCRMConnector
             }
             catch (System.Web.Services.Protocols.SoapException soapEx)
             {
-                ErrorManager.LogError(ErrorManager.ErrorType.ERROR, soapEx.Message + " " + soapEx.Detail.OuterXml + " Source: " + soapEx.Source, m_tracer);
+                ErrorManager.LogError(ErrorManager.ErrorType.ERROR, soapEx.Message + " " + soapEx.Detail?.OuterXml + " Source: " + soapEx.Source, m_tracer);
             }
             catch (Exception ex)
             {
@@ -395,7 +397,7 @@ namespace MOMCRMConnector
             }
             catch (System.Web.Services.Protocols.SoapException soapEx)
             {
-                ErrorManager.LogError(ErrorManager.ErrorType.ERROR, soapEx.Message + " " + soapEx.Detail.OuterXml + " Source: " + soapEx.Source, m_tracer);
+                ErrorManager.LogError(ErrorManager.ErrorType.ERROR, soapEx.Message + " " + soapEx.Detail?.OuterXml + " Source: " + soapEx.Source, m_tracer);
             }
             catch (Exception ex)
             {

@@ -56,10 +56,14 @@ namespace MOMCRMConnector
             int i = 0;
             foreach (Alert alert in alerts)
             {
-                CreateNewAlert(alert);
-                anGuid[i] = alerts[i].AckId;
-                i++;
+                // An alert that CRM could not take is not acknowledged, so it is forwarded again.
+                if (CreateNewAlert(alert))
+                {
+                    anGuid[i] = alert.AckId;
+                    i++;
+                }
             }
+            Array.Resize(ref anGuid, i);
             m_mcf.AckData(new Guid(m_settings.McfRegistrationID), anGuid);
         }
 
@@ -69,20 +73,24 @@ namespace MOMCRMConnector
             int i = 0;
             foreach (Alert alert in alerts)
             {
-                UpdateAlert(alert);
-                anGuid[i] = alerts[i].AckId;
-                i++;
+                // An alert that CRM could not take is not acknowledged, so it is forwarded again.
+                if (UpdateAlert(alert))
+                {
+                    anGuid[i] = alert.AckId;
+                    i++;
+                }
             }
+            Array.Resize(ref anGuid, i);
             m_mcf.AckData(new Guid(m_settings.McfRegistrationID), anGuid);
         }
 
-        public void CreateNewAlert(Alert alert)
+        public bool CreateNewAlert(Alert alert)
         {
             try
             {
                 ComputerMapping compM = m_settings.ComputerMapping.GetMappingForComputer(alert.ComputerName);
                 if (compM == null)
-                    return;
+                    return true;
 
                 string accId = m_crmConnector.GetAccountId(compM.AccountName, compM.AccountZip);
                 if (accId == null || accId == String.Empty)
@@ -112,18 +120,22 @@ namespace MOMCRMConnector
                 int priorityCode = Convert.ToInt32(GetPriorityCodeFromSeverity(alert.Severity));
                 int caseOriginCode = m_settings.IncidentOriginIndex;
                 m_crmConnector.CreateCase(alert, alert.AlertId.ToString("B"), title, priorityCode, caseOriginCode, alert.Description, accId, subjId, contractId, contractLineId);
+                return true;
             }
             catch (System.Web.Services.Protocols.SoapException soapEx)
             {
-                ErrorManager.LogError(ErrorManager.ErrorType.WARNING, "Error while creating the Case in the CRM : " + soapEx.Message.ToString() + " " + soapEx.Detail.OuterXml + " Source: " + soapEx.Source, m_tracer);
+                ErrorManager.LogError(ErrorManager.ErrorType.WARNING, "Error while creating the Case in the CRM : " + soapEx.Message.ToString() + " " + soapEx.Detail?.OuterXml + " Source: " + soapEx.Source, m_tracer);
+                // The CRM server refused it (a case that already exists, or none to update): the same alert would be refused again.
+                return true;
             }
             catch (Exception ex)
             {
                 ErrorManager.LogError(ErrorManager.ErrorType.WARNING, "Error while creating the Case in the CRM : " + ex.Message.ToString(), m_tracer);
+                return false;
             }
         }
 
-        public void UpdateAlert(Alert alert)
+        public bool UpdateAlert(Alert alert)
         {
             try
             {
@@ -152,14 +164,18 @@ namespace MOMCRMConnector
                         m_crmConnector.ReactivateCase(caseId, caseOriginCode);
                     }
                 }
+                return true;
             }
             catch (System.Web.Services.Protocols.SoapException soapEx)
             {
-                ErrorManager.LogError(ErrorManager.ErrorType.WARNING, "Error while updating the Case in the CRM : " + soapEx.Message.ToString() + " " + soapEx.Detail.OuterXml + " Source: " + soapEx.Source, m_tracer);
+                ErrorManager.LogError(ErrorManager.ErrorType.WARNING, "Error while updating the Case in the CRM : " + soapEx.Message.ToString() + " " + soapEx.Detail?.OuterXml + " Source: " + soapEx.Source, m_tracer);
+                // The CRM server refused it (a case that already exists, or none to update): the same alert would be refused again.
+                return true;
             }
             catch (Exception ex)
             {
                 ErrorManager.LogError(ErrorManager.ErrorType.WARNING, "Error while updating the Case in the CRM : " + ex.Message.ToString(), m_tracer);
+                return false;
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Threading;
 using System.Xml;
 using Xunit;
@@ -103,6 +104,33 @@ public class ServiceTests
             Assert.Equal(newCaseState, lab.Field("incident", alert, "statecode"));
             Assert.Equal(origin, lab.Field("incident", alert, "caseorigincode"));
             Assert.Equal(activityState, lab.Field("activity", "{e0000000-0000-0000-0000-000000000001}", "statecode"));
+        }
+    }
+
+    [Theory]
+    [InlineData("0", "incident", "0")]
+    [InlineData("255", "activity", "1")]
+    public void AnAlertThatCrmCouldNotTakeIsForwardedAgainOnceItCan(string alertState, string failingFolder, string caseState)
+    {
+        string alert = Lab.NewId(), id = Guid.NewGuid().ToString(), ackId = Guid.NewGuid().ToString();
+        bool updated = alertState != "0";
+        using (Part002Lab lab = new Part002Lab(Lab.AlertXml(alert, "<ComputerName>SRV1</ComputerName><AckId>" + ackId + "</AckId>").Replace("<ResolutionState>0<", "<ResolutionState>" + alertState + "<"),
+            connectors: Part002Lab.RegisteredConnector(id, "false", updated ? "<Ack AlertId='" + new Guid(alert) + "'>" + Guid.NewGuid() + "</Ack>" : "")))
+        {
+            lab.UseRegistration(id);
+            if (updated) lab.Record("incident", alert, "<statecode>0</statecode>");
+            string folder = Path.Combine(lab.CrmFolder, failingFolder);
+            File.WriteAllText(folder, "");
+            lab.Connector.StartNow();
+            Lab.WaitFor(() => lab.Get("LastExecutionDate") != "");
+            XmlNode ackWhileFailing = lab.Data().SelectSingleNode("//Ack[.='" + ackId + "']");
+            File.Delete(folder);
+            Lab.WaitFor(() => lab.Data().SelectSingleNode("//Ack[.='" + ackId + "']") != null);
+            lab.Connector.StopNow();
+
+            Assert.Null(ackWhileFailing);
+            Assert.Equal(caseState, lab.Field("incident", alert, "statecode"));
+            Assert.NotNull(lab.Data().SelectSingleNode("//Ack[.='" + ackId + "']"));
         }
     }
 
