@@ -93,8 +93,8 @@ namespace MOMCRMConnector
                 }
                 catch (FormatException exception4)
                 {
-                    Exception exception = new Exception("The Registration ID you have configured ( '" + empty + "')is not valid", exception4);
-                    base.EventLog.WriteEntry(string.Concat(new object[] { "The Registration ID you have configured ( '", empty, "')is not valid\n Error =", exception4.Message, "/The Registration ID you have configured (", empty, " )is not valid" }), EventLogEntryType.Error);
+                    Exception exception = new Exception("The Registration ID you have configured ( '" + AppSettingsLoader.GetInstance().McfRegistrationID + "')is not valid", exception4);
+                    base.EventLog.WriteEntry(string.Concat(new object[] { "The Registration ID you have configured ( '", AppSettingsLoader.GetInstance().McfRegistrationID, "')is not valid\n Error =", exception4.Message, "/The Registration ID you have configured (", AppSettingsLoader.GetInstance().McfRegistrationID, " )is not valid" }), EventLogEntryType.Error);
                     throw exception;
                 }
                 catch (ConnectorFrameworkException exception5)
@@ -279,10 +279,10 @@ namespace MOMCRMConnector
                 case "CH:SFD:HostRebound":
                 case "CH:SFD:ServerRebound":
                 case "CH:SFD:Reconfig":
-                    this.SendLogMessageWithParameterValue(nScopeID, nTaskID, "OnSubscribedDataNotification|Service Cache Update|", EventLogEntryType.Information, ConnectorObjectPropertiesParam.AlertCmdLine, "'<" + Path.GetFileName(this.m_alertWorkingDir) + ">", ConnectorObjectPropertiesParam.AlertWorkingDir, "<" + Path.GetDirectoryName(this.m_alertWorkingDir) + ">");
+                    this.SendLogMessageWithParameterValue(nScopeID, nTaskID, "OnSubscribedDataNotification|Service Cache Update|", EventLogEntryType.Information, ConnectorObjectPropertiesParam.AlertCmdLine, "'<" + this.m_alertCmdLine + ">", ConnectorObjectPropertiesParam.AlertWorkingDir, "<" + this.m_alertWorkingDir + ">");
                     Thread.Sleep(0x5dc);
-                    this.SendParameterValue(nScopeID, ConnectorObjectPropertiesParam.AlertCmdLine, "'<" + Path.GetFileName(this.m_alertWorkingDir) + ">'");
-                    this.SendParameterValue(nScopeID, ConnectorObjectPropertiesParam.AlertWorkingDir, "<" + Path.GetDirectoryName(this.m_alertWorkingDir) + ">");
+                    this.SendParameterValue(nScopeID, ConnectorObjectPropertiesParam.AlertCmdLine, "'<" + this.m_alertCmdLine + ">'");
+                    this.SendParameterValue(nScopeID, ConnectorObjectPropertiesParam.AlertWorkingDir, "<" + this.m_alertWorkingDir + ">");
                     return;
             }
             base.OnSubscribedDataNotification(nScopeID, nTaskID, notificationData);
@@ -303,13 +303,18 @@ namespace MOMCRMConnector
                 processStartInfo.RedirectStandardError = true;
                 processStartInfo.UseShellExecute = false;
                 processStartInfo.Arguments = "/C " + command;
-                Process process = Process.Start(processStartInfo);
-                string text;
-                while ((text = process.StandardOutput.ReadLine()) != null)
-                    info += "\r\n" + text;
-                process.WaitForExit();
-                while ((text = process.StandardError.ReadLine()) != null)
-                    error += "\r\n" + text;
+                using (Process process = Process.Start(processStartInfo))
+                {
+                    // The error output is read while the output is, so neither pipe fills and blocks the command.
+                    System.Threading.Tasks.Task<string> errorText = process.StandardError.ReadToEndAsync();
+                    string text;
+                    while ((text = process.StandardOutput.ReadLine()) != null)
+                        info += "\r\n" + text;
+                    process.WaitForExit();
+                    StringReader errorReader = new StringReader(errorText.Result);
+                    while ((text = errorReader.ReadLine()) != null)
+                        error += "\r\n" + text;
+                }
             }
             catch (Exception exception)
             {

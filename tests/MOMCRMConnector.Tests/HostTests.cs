@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using MOMCRMConnector;
 using Xunit;
 
@@ -60,6 +61,7 @@ public class HostTests
     [Theory]
     [InlineData("echo hello", "EntryType: 4", "hello")]
     [InlineData("echo oops >&2", "EntryType: 1", "Error while executing the custom command locally: \r\noops")]
+    [InlineData("seq 1 20000 >&2; echo done", "EntryType: 1", "Error while executing the custom command locally: \r\n1\r\n2\r\n")]
     public void ParametersRunTheCommandLineAndLogItsOutput(string command, string type, string entry)
     {
         string stubs = AppDomain.CurrentDomain.BaseDirectory;
@@ -68,14 +70,14 @@ public class HostTests
         Environment.SetEnvironmentVariable("PATH", Path.Combine(stubs, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH"));
         using (Part002Lab lab = Registered())
         {
-            McfServiceHost.Start(command, lab.Root, null).StopService();
+            Assert.True(Task.Run(() => McfServiceHost.Start(command, lab.Root, null).StopService()).Wait(60000));
 
             Assert.Matches(type + "\n((?!InstanceID)[\\s\\S])*" + Regex.Escape(entry), lab.EventLog());
         }
     }
 
     [Theory]
-    [InlineData("CH:SFD:HostRebound", "Service Cache Update|AlertCmdLine = '<work>, AlertWorkingDir = </srv>")]
+    [InlineData("CH:SFD:HostRebound", "Service Cache Update|AlertCmdLine = '<>, AlertWorkingDir = </srv/work>")]
     [InlineData("CH:XYZ", "Notification not handled: CH:XYZ")]
     public void RefreshNotificationsSendTheParameterValuesOthersGoToTheBase(string notification, string entry)
     {
