@@ -62,6 +62,10 @@ namespace MOMCRMConnector
             catch (Exception)
             {
             }
+            finally
+            {
+                eventLog.Dispose();
+            }
         }
         #endregion
     }

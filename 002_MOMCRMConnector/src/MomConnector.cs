@@ -116,6 +116,10 @@ namespace MOMCRMConnector
 		//Destructor
 		~MomConnector()
 		{
+			//A constructor that failed before the proxy was made leaves nothing to stop.
+			if (m_connectorWebService == null)
+				return;
+
 			//Stop the monitoring.
 			StopMonitoring();	
 

@@ -36,6 +36,7 @@ namespace MOMCRMConnector
             RegistryKey registry = Registry.LocalMachine.CreateSubKey(regPath);
 
             Object tmpTrace = registry.GetValue("Trace");
+            registry.Close();
 
             // The cast assumes a DWORD value; a string value throws InvalidCastException from the
             // constructor.
