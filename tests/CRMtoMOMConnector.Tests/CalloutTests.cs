@@ -108,6 +108,11 @@ public class CalloutTests
             string id = lab.Settings.GetValue("CRMtoMOM", "ForwardeeID");
             new CRMMOMConnector(112, c, "").PostDelete();
 
+            lab.Settings.SetValue("CRMtoMOM", "http://localhost/crm", "CRMServerURL");
+            new CRMConnector().PostUpdate(112, c, "");
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+
             Assert.Equal(id, lab.Data().SelectSingleNode("//Connector[Name='CRMtoMOMConnector']/Id").InnerText);
             Assert.Equal(1, lab.Data().SelectNodes("//Connector").Count);
             Assert.Equal(id, lab.Settings.GetValue("CRMtoMOM", "ForwardeeID"));

@@ -46,12 +46,18 @@ namespace CRMtoMOMConnector.Connector
 			ObjectInitialisation ();
 		}
 		/// <summary>
-		/// When the object is finalized, the forwardee ID is written back to the settings file.
+		/// When the object is finalized, the forwardee ID that InitMOM read is written back to the
+		/// settings file; a failure is dropped, as the finalizer thread has no caller to take it.
 		/// </summary>
 		~CRMMOMConnector()
 		{
-			if (connectorSettingManager != null)
-				connectorSettingManager.SetValue("CRMtoMOM", registrationGuid ,"ForwardeeID");
+			try
+			{
+				if (connectorSettingManager != null && registrationGuid != null)
+					connectorSettingManager.SetValue("CRMtoMOM", registrationGuid ,"ForwardeeID");
+			}
+			catch
+			{}
 		}
 		/// <summary>
 		/// The logger must exist first, because every later step and the catch block log through
@@ -61,7 +67,7 @@ namespace CRMtoMOMConnector.Connector
 		{
 			try
 			{			
-				// If InitLogger itself throws, the catch below dereferences a null logger.
+				// If InitLogger itself throws, the catch below has no logger to log to.
 				InitLogger();
 
 				logger.Log("Begin Initialization");
@@ -75,7 +81,8 @@ namespace CRMtoMOMConnector.Connector
 			}
 			catch(Exception ex)
 			{
-				logger.Log("CRMtoMOMConnector.ObjectInitialisation() Exception :" + ex.Message);
+				if (logger != null)
+					logger.Log("CRMtoMOMConnector.ObjectInitialisation() Exception :" + ex.Message);
 				throw new Exception("CRMtoMOMConnector.ObjectInitialisation() Exception :" + ex.Message);					 
 			}
 		}
@@ -114,7 +121,8 @@ namespace CRMtoMOMConnector.Connector
 					{
 						// A missing key or a non-integer value is swallowed and leaves tracing
 						// off.
-						val =   (int) parent.OpenSubKey("SOFTWARE\\MOMCRMConnector").GetValue("Trace");
+						using (RegistryKey key = parent.OpenSubKey("SOFTWARE\\MOMCRMConnector"))
+							val =   (int) key.GetValue("Trace");
 					}
 					catch
 					{}					
@@ -811,7 +819,7 @@ namespace CRMtoMOMConnector.Connector
 		internal static string VerifyMOMURL(string url)
 		{
 			string fullURL = url;
-			if (fullURL.StartsWith("http://") || fullURL.StartsWith("HTTP://"))
+			if (fullURL.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || fullURL.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
 			{
 				fullURL += "/ConnectorServiceV2.asmx";
 			}

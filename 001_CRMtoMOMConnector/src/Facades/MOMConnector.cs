@@ -127,6 +127,10 @@ namespace CRMtoMOMConnector.Facades
 				m.ReleaseMutex();
 				throw new Exception("MOMConnector.UpdateAlert Exception : " + e.Message);
 			}
+			finally
+			{
+				m.Close();
+			}
 		}
 		public void UpdateAlerts(AlertUpdate[] _alertUpdates)
 		{
@@ -150,6 +154,10 @@ namespace CRMtoMOMConnector.Facades
 			{
 				m.ReleaseMutex();
 				throw new Exception("MOMConnector.UpdateAlerts Exception : " + e.Message);
+			}
+			finally
+			{
+				m.Close();
 			}
 			
 		}

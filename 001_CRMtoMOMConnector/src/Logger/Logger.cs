@@ -74,11 +74,11 @@ namespace CRMtoMOMConnector.Logger
 			try
 			{
 				FileInfo fileInfo = new FileInfo(filePath);
-				StreamWriter streamWriter = fileInfo.AppendText();
-			
-				streamWriter.Write(DateTime.Now + " : ");	
-				streamWriter.WriteLine(_textToLog);
-				streamWriter.Close();
+				using (StreamWriter streamWriter = fileInfo.AppendText())
+				{
+					streamWriter.Write(DateTime.Now + " : ");	
+					streamWriter.WriteLine(_textToLog);
+				}
 			}catch(Exception exc)
 			{
 				throw new Exception("TextLogger.Log Exception :" + exc.Message);
