@@ -640,7 +640,7 @@ namespace CRMtoMOMConnector.Connector
 			}
 			catch(SoapException inner)
 			{
-				logger.Log("ErrorMessage: " + inner.Message + " " + inner.Detail.OuterXml + " Source: " + inner.Source );	          
+				logger.Log("ErrorMessage: " + inner.Message + " " + inner.Detail?.OuterXml + " Source: " + inner.Source );	          
 			}
 			catch(Exception ex)
 			{
@@ -700,7 +700,7 @@ namespace CRMtoMOMConnector.Connector
 				}
 				catch(SoapException sx)
 				{
-					throw new Exception("CRMMOMConnector.IsMOMIncident() SoapException:" + sx.Detail.OuterXml);
+					throw new Exception("CRMMOMConnector.IsMOMIncident() SoapException:" + sx.Detail?.OuterXml);
 				}
 			}
 			catch(Exception ex)
@@ -726,7 +726,7 @@ namespace CRMtoMOMConnector.Connector
 			}
 			catch(SoapException sx)
 			{
-				throw new Exception("CRMMOMConnector.getIncidentByID() SoapException:" + sx.Detail.OuterXml);
+				throw new Exception("CRMMOMConnector.getIncidentByID() SoapException:" + sx.Detail?.OuterXml);
 			}
 			catch(Exception ex)
 			{
@@ -747,7 +747,7 @@ namespace CRMtoMOMConnector.Connector
 			}
 			catch(SoapException sx)
 			{
-				throw new Exception("CRMMOMConnector.getIncidentIDByNoteID() SoapException:" + sx.Detail.OuterXml);
+				throw new Exception("CRMMOMConnector.getIncidentIDByNoteID() SoapException:" + sx.Detail?.OuterXml);
 			}
 			catch(Exception ex)
 			{
@@ -770,7 +770,7 @@ namespace CRMtoMOMConnector.Connector
 			}
 			catch(SoapException sx)
 			{
-				throw new Exception("CRMMOMConnector.getIncidentIDbyActivityID() SoapException:" + sx.Detail.OuterXml);
+				throw new Exception("CRMMOMConnector.getIncidentIDbyActivityID() SoapException:" + sx.Detail?.OuterXml);
 			}
 			catch(Exception ex)
 			{
@@ -808,7 +808,7 @@ namespace CRMtoMOMConnector.Connector
 			}
 			catch(SoapException sx)
 			{
-				throw new Exception("CRMMOMConnector.getUserFullNameByID() SoapException:" + sx.Detail.OuterXml);
+				throw new Exception("CRMMOMConnector.getUserFullNameByID() SoapException:" + sx.Detail?.OuterXml);
 			}
 			catch(Exception ex)
 			{
