@@ -55,7 +55,7 @@ public class Lab : IDisposable
         return Load(DataFile);
     }
 
-    /// <summary>Loads an XML file that another thread may be writing.</summary>
+    /// <summary>Loads an XML file that another thread may be writing (half written, or held open: a sharing violation under Mono).</summary>
     public static XmlDocument Load(string file)
     {
         for (int tries = 0; ; tries++)
@@ -66,7 +66,7 @@ public class Lab : IDisposable
                 doc.LoadXml(File.ReadAllText(file));
                 return doc;
             }
-            catch (XmlException)
+            catch (Exception e) when (e is XmlException || e is IOException)
             {
                 if (tries > 20) throw;
                 Thread.Sleep(100);
