@@ -57,7 +57,7 @@ namespace MOMCRMConnector
         #region Service start and stop methods (OnStart and OnStop)
         protected override void OnStart(string[] args)
         {
-            string str = null;
+            string message = null;
             try
             {
                 if(m_tracer == null)
@@ -69,54 +69,51 @@ namespace MOMCRMConnector
 
                 if (!File.Exists(typeof(AppSettingsLoader).Assembly.Location + ".config"))
                 {
-                    str = "The MOM Connector CRM is configured.";
-                    base.EventLog.WriteEntry(str, EventLogEntryType.Error);
-                    Exception exception2 = new Exception(str);
-                    throw exception2;
+                    message = "The MOM Connector CRM is configured.";
+                    base.EventLog.WriteEntry(message, EventLogEntryType.Error);
+                    throw new Exception(message);
                 }
                 AppSettingsLoader mom2005SettingsLoader = AppSettingsLoader.GetInstance();
                 mom2005SettingsLoader.LoadMom2005Settings();
-                str = mom2005SettingsLoader.ValidateAttributes();
-                if (!string.IsNullOrEmpty(str))
+                message = mom2005SettingsLoader.ValidateAttributes();
+                if (!string.IsNullOrEmpty(message))
                 {
-                    base.EventLog.WriteEntry("The MOM CRM Connector is not correctly configured." + str, EventLogEntryType.Error);
-                    Exception exception3 = new Exception(str);
-                    throw exception3;
+                    base.EventLog.WriteEntry("The MOM CRM Connector is not correctly configured." + message, EventLogEntryType.Error);
+                    throw new Exception(message);
                 }
                 base.OnStart(args);
                 this.SendParameterValue(base.ScopeID, "IsRunning", "Running");
-                Guid empty = Guid.Empty;
+                Guid registrationId = Guid.Empty;
                 try
                 {
-                    empty = new Guid(AppSettingsLoader.GetInstance().McfRegistrationID);
-                    base.MomConnectorFramework.ReportRunning(empty, DateTime.Now);
+                    registrationId = new Guid(AppSettingsLoader.GetInstance().McfRegistrationID);
+                    base.MomConnectorFramework.ReportRunning(registrationId, DateTime.Now);
                 }
-                catch (FormatException exception4)
+                catch (FormatException formatException)
                 {
-                    Exception exception = new Exception("The Registration ID you have configured ( '" + AppSettingsLoader.GetInstance().McfRegistrationID + "')is not valid", exception4);
-                    base.EventLog.WriteEntry(string.Concat(new object[] { "The Registration ID you have configured ( '", AppSettingsLoader.GetInstance().McfRegistrationID, "')is not valid\n Error =", exception4.Message, "/The Registration ID you have configured (", AppSettingsLoader.GetInstance().McfRegistrationID, " )is not valid" }), EventLogEntryType.Error);
+                    Exception exception = new Exception("The Registration ID you have configured ( '" + AppSettingsLoader.GetInstance().McfRegistrationID + "')is not valid", formatException);
+                    base.EventLog.WriteEntry("The Registration ID you have configured ( '" + AppSettingsLoader.GetInstance().McfRegistrationID + "')is not valid\n Error =" + formatException.Message + "/The Registration ID you have configured (" + AppSettingsLoader.GetInstance().McfRegistrationID + " )is not valid", EventLogEntryType.Error);
                     throw exception;
                 }
-                catch (ConnectorFrameworkException exception5)
+                catch (ConnectorFrameworkException frameworkException)
                 {
-                    base.EventLog.WriteEntry(exception5.Message + " : " + exception5.ErrorSource + "- Error Code: " + exception5.ErrorCode, EventLogEntryType.Error);
-                    throw exception5;
+                    base.EventLog.WriteEntry(frameworkException.Message + " : " + frameworkException.ErrorSource + "- Error Code: " + frameworkException.ErrorCode, EventLogEntryType.Error);
+                    throw frameworkException;
                 }
                 this.m_event.Reset();
                 Thread thread = new Thread(new ThreadStart(this.JobCallBack));
                 thread.IsBackground = true;
                 thread.Start();
             }
-            catch (ConnectorFrameworkException exception7)
+            catch (ConnectorFrameworkException frameworkException)
             {
-                ConnectorFrameworkException exception6 = exception7;
                 this.SendParameterValue(base.ScopeID, "IsRunning", "Stopped");
-                base.EventLog.WriteEntry("MOM 2005 CRM Connector is unable to start.\nError= " + exception6.Message, EventLogEntryType.Error);
+                base.EventLog.WriteEntry("MOM 2005 CRM Connector is unable to start.\nError= " + frameworkException.Message, EventLogEntryType.Error);
             }
-            catch (Exception exception8)
+            catch (Exception exception)
             {
                 this.SendParameterValue(base.ScopeID, "IsRunning", "Stopped");
-                base.EventLog.WriteEntry("MOM 2005 CRM Connector is unable to start.\nError= " + exception8.Message, EventLogEntryType.Error);
+                base.EventLog.WriteEntry("MOM 2005 CRM Connector is unable to start.\nError= " + exception.Message, EventLogEntryType.Error);
             }
         }
 
@@ -143,22 +140,22 @@ namespace MOMCRMConnector
         {
             AppSettingsLoader mom2005SettingsLoader = AppSettingsLoader.GetInstance();
             CrmForwarder crmForwarder = new CrmForwarder(base.MomConnectorFramework, AppSettingsLoader.GetInstance(), m_tracer);
-            while (!this.m_event.WaitOne((int) mom2005SettingsLoader.PollingPeriod, false))
+            while (!this.m_event.WaitOne(mom2005SettingsLoader.PollingPeriod, false))
             {
                 try
                 {
-                    Datasource[] ds = new Datasource[2];
-                    Guid g = new Guid(mom2005SettingsLoader.McfRegistrationID);
-                    ds[0] = base.MomConnectorFramework.GetNewAlerts(g, (int) mom2005SettingsLoader.MaxBatchSize, base.MonitoringGroupId.ToString("B").ToUpper());
-                    ds[1] = base.MomConnectorFramework.GetUpdatedAlerts(g, (int) mom2005SettingsLoader.MaxBatchSize, base.MonitoringGroupId.ToString("B").ToUpper());
-                    foreach (Datasource ds2 in ds)
+                    Datasource[] datasources = new Datasource[2];
+                    Guid registrationId = new Guid(mom2005SettingsLoader.McfRegistrationID);
+                    datasources[0] = base.MomConnectorFramework.GetNewAlerts(registrationId, mom2005SettingsLoader.MaxBatchSize, base.MonitoringGroupId.ToString("B").ToUpper());
+                    datasources[1] = base.MomConnectorFramework.GetUpdatedAlerts(registrationId, mom2005SettingsLoader.MaxBatchSize, base.MonitoringGroupId.ToString("B").ToUpper());
+                    foreach (Datasource datasource in datasources)
                     {
-                        if (ds2.GetType() == typeof(NewAlertDatasource))
+                        if (datasource.GetType() == typeof(NewAlertDatasource))
                         {
-                            NewAlertDatasource asad = ((NewAlertDatasource) ds2);
-                            if ((asad != null) && (asad.Count != 0))
+                            NewAlertDatasource newAlerts = ((NewAlertDatasource) datasource);
+                            if ((newAlerts != null) && (newAlerts.Count != 0))
                             {
-                                Alert[] alertsAsc = asad.GetAlertsAsc();
+                                Alert[] alertsAsc = newAlerts.GetAlertsAsc();
                                 if (alertsAsc.Length != 0)
                                 {
                                     crmForwarder.ForwardNewAlerts(alertsAsc);
@@ -167,10 +164,10 @@ namespace MOMCRMConnector
                         }
                         else
                         {
-                            UpdatedAlertDatasource asad2 = ((UpdatedAlertDatasource) ds2);
-                            if ((asad2 != null) && (asad2.Count != 0))
+                            UpdatedAlertDatasource updatedAlerts = ((UpdatedAlertDatasource) datasource);
+                            if ((updatedAlerts != null) && (updatedAlerts.Count != 0))
                             {
-                                Alert[] alertsDsc = asad2.GetAlertsDsc();
+                                Alert[] alertsDsc = updatedAlerts.GetAlertsDsc();
                                 if (alertsDsc.Length != 0)
                                 {
                                     crmForwarder.ForwardUpdatedAlerts(alertsDsc);
@@ -183,9 +180,9 @@ namespace MOMCRMConnector
                 {
                     base.EventLog.WriteEntry(exception.Message + " : " + exception.ErrorSource + "- Error Code: " + exception.ErrorCode, EventLogEntryType.Error);
                 }
-                catch (Exception exception2)
+                catch (Exception exception)
                 {
-                    base.EventLog.WriteEntry(exception2.Message, EventLogEntryType.Error);
+                    base.EventLog.WriteEntry(exception.Message, EventLogEntryType.Error);
                 }
             }
         }
@@ -199,22 +196,21 @@ namespace MOMCRMConnector
             string message;
             if (nCommand == this.PRIVATE_COMMAND_ID)
             {
-                string str2;
-                string str3;
+                string error;
+                string info;
                 try
                 {
-                    string str = (string) base.ConfigurationData[base.ParameterPrefix + "MW2005CSFWD:AlertCmdLine"];
-                    this.ExecuteCommand(str, out str2, out str3);
-                    if ((str2 != null) && (str2.Length > 0))
+                    string commandLine = (string) base.ConfigurationData[base.ParameterPrefix + "MW2005CSFWD:AlertCmdLine"];
+                    this.ExecuteCommand(commandLine, out error, out info);
+                    if ((error != null) && (error.Length > 0))
                     {
-                        Exception exception = new Exception(str2);
-                        throw exception;
+                        throw new Exception(error);
                     }
-                    base.EventLog.WriteEntry(str3, EventLogEntryType.Information);
+                    base.EventLog.WriteEntry(info, EventLogEntryType.Information);
                 }
-                catch (Exception exception2)
+                catch (Exception exception)
                 {
-                    message = exception2.Message;
+                    message = exception.Message;
                     base.EventLog.WriteEntry("Error while executing the custom command locally: " + message, EventLogEntryType.Error);
                 }
             }
@@ -222,9 +218,9 @@ namespace MOMCRMConnector
             {
                 base.OnCustomCommand(nTaskID, nCommand);
             }
-            catch (Exception exception3)
+            catch (Exception exception)
             {
-                message = exception3.Message;
+                message = exception.Message;
                 base.EventLog.WriteEntry("OnCustomCommand|" + message, EventLogEntryType.Error);
             }
         }
@@ -259,11 +255,11 @@ namespace MOMCRMConnector
             {
                 if (exception.InnerException != null)
                 {
-                    base.ReportEvent(EventLogEntryType.Error, nTaskID, nScopeID, parameter.ID, (string.Format(this.builderResources.GetString("OnProcessParameter|"), new object[0]) + exception.Message) + "|" + exception.InnerException.Message);
+                    base.ReportEvent(EventLogEntryType.Error, nTaskID, nScopeID, parameter.ID, (string.Format(this.builderResources.GetString("OnProcessParameter|")) + exception.Message) + "|" + exception.InnerException.Message);
                 }
                 else
                 {
-                    base.ReportEvent(EventLogEntryType.Error, nTaskID, nScopeID, parameter.ID, string.Format(this.builderResources.GetString("OnProcessParameter|"), new object[0]) + exception.Message);
+                    base.ReportEvent(EventLogEntryType.Error, nTaskID, nScopeID, parameter.ID, string.Format(this.builderResources.GetString("OnProcessParameter|")) + exception.Message);
                 }
             }
         }
@@ -280,7 +276,7 @@ namespace MOMCRMConnector
                 case "CH:SFD:ServerRebound":
                 case "CH:SFD:Reconfig":
                     this.SendLogMessageWithParameterValue(nScopeID, nTaskID, "OnSubscribedDataNotification|Service Cache Update|", EventLogEntryType.Information, ConnectorObjectPropertiesParam.AlertCmdLine, "'<" + this.m_alertCmdLine + ">", ConnectorObjectPropertiesParam.AlertWorkingDir, "<" + this.m_alertWorkingDir + ">");
-                    Thread.Sleep(0x5dc);
+                    Thread.Sleep(1500);
                     this.SendParameterValue(nScopeID, ConnectorObjectPropertiesParam.AlertCmdLine, "'<" + this.m_alertCmdLine + ">'");
                     this.SendParameterValue(nScopeID, ConnectorObjectPropertiesParam.AlertWorkingDir, "<" + this.m_alertWorkingDir + ">");
                     return;
