@@ -45,7 +45,7 @@ namespace MOMCRMConnector
             this.m_tracer = tracer;
             BizUser crm = new BizUser();
             crm.Credentials = System.Net.CredentialCache.DefaultCredentials;
-            crm.Url = @m_settings.CRMPath + "BizUser.srf";
+            crm.Url = m_settings.CRMPath + "BizUser.srf";
             m_userAuth = crm.WhoAmI();
         }
         #endregion
@@ -61,7 +61,7 @@ namespace MOMCRMConnector
             {
                 CRMQuery crmQry = new CRMQuery();
                 crmQry.Credentials = System.Net.CredentialCache.DefaultCredentials;
-                crmQry.Url = @m_settings.CRMPath + "CRMQuery.srf";
+                crmQry.Url = m_settings.CRMPath + "CRMQuery.srf";
 
                 string query = "<fetch mapping='logical'>";
                 query += "<entity name='account'><attribute name = 'accountid'/>";
@@ -73,7 +73,7 @@ namespace MOMCRMConnector
                 }
                 query += "</filter></entity></fetch>";
 
-                string qryResult = crmQry.ExecuteQuery(m_userAuth, query.ToString());
+                string qryResult = crmQry.ExecuteQuery(m_userAuth, query);
 
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.LoadXml(qryResult);
@@ -89,7 +89,7 @@ namespace MOMCRMConnector
             }
             catch (Exception ex)
             {
-                ErrorManager.LogError(ErrorManager.ErrorType.ERROR, ex.Message.ToString(), m_tracer);
+                ErrorManager.LogError(ErrorManager.ErrorType.ERROR, ex.Message, m_tracer);
             }
             return accId;
         }
@@ -101,7 +101,7 @@ namespace MOMCRMConnector
             {
                 CRMAccount crmAcc = new CRMAccount();
                 crmAcc.Credentials = System.Net.CredentialCache.DefaultCredentials;
-                crmAcc.Url = @m_settings.CRMPath + "CRMAccount.srf";
+                crmAcc.Url = m_settings.CRMPath + "CRMAccount.srf";
 
                 string accountXml = "<account>";
                 accountXml += "<name>" + System.Security.SecurityElement.Escape(accountName) + "</name>";
@@ -118,7 +118,7 @@ namespace MOMCRMConnector
             }
             catch (Exception ex)
             {
-                ErrorManager.LogError(ErrorManager.ErrorType.ERROR, ex.Message.ToString(), m_tracer);
+                ErrorManager.LogError(ErrorManager.ErrorType.ERROR, ex.Message, m_tracer);
             }
             return accId;
         }
@@ -132,7 +132,7 @@ namespace MOMCRMConnector
             {
                 CRMQuery crmQry = new CRMQuery();
                 crmQry.Credentials = System.Net.CredentialCache.DefaultCredentials;
-                crmQry.Url = @m_settings.CRMPath + "CRMQuery.srf";
+                crmQry.Url = m_settings.CRMPath + "CRMQuery.srf";
 
                 string query = "<fetch mapping='logical'>";
                 query += "<entity name='subject'><attribute name = 'subjectid'/>";
@@ -140,7 +140,7 @@ namespace MOMCRMConnector
                 query += "<condition attribute = 'title' operator='eq' value='" + System.Security.SecurityElement.Escape(subjectName) + "'/>";
                 query += "</filter></entity></fetch>";
 
-                string qryResult = crmQry.ExecuteQuery(m_userAuth, query.ToString());
+                string qryResult = crmQry.ExecuteQuery(m_userAuth, query);
 
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.LoadXml(qryResult);
@@ -156,7 +156,7 @@ namespace MOMCRMConnector
             }
             catch (Exception ex)
             {
-                ErrorManager.LogError(ErrorManager.ErrorType.ERROR, ex.Message.ToString(), m_tracer);
+                ErrorManager.LogError(ErrorManager.ErrorType.ERROR, ex.Message, m_tracer);
             }
             return subjectId;
         }
@@ -168,7 +168,7 @@ namespace MOMCRMConnector
             {
                 CRMSubject crmSubj = new CRMSubject();
                 crmSubj.Credentials = System.Net.CredentialCache.DefaultCredentials;
-                crmSubj.Url = @m_settings.CRMPath + "CRMSubject.srf";
+                crmSubj.Url = m_settings.CRMPath + "CRMSubject.srf";
 
                 string subjectXml = "<subject>";
                 subjectXml += "<title>" + System.Security.SecurityElement.Escape(subjectName) + "</title>";
@@ -187,7 +187,7 @@ namespace MOMCRMConnector
             }
             catch (Exception ex)
             {
-                ErrorManager.LogError(ErrorManager.ErrorType.ERROR, ex.Message.ToString(), m_tracer);
+                ErrorManager.LogError(ErrorManager.ErrorType.ERROR, ex.Message, m_tracer);
             }
             return subjectId;
         }
@@ -199,7 +199,7 @@ namespace MOMCRMConnector
             {
                 CRMIncident crmIncident = new CRMIncident();
                 crmIncident.Credentials = System.Net.CredentialCache.DefaultCredentials;
-                crmIncident.Url = @m_settings.CRMPath + "CRMIncident.srf";
+                crmIncident.Url = m_settings.CRMPath + "CRMIncident.srf";
 
                 description = Utilities.RemoveEndSpace(description);
                 description = System.Security.SecurityElement.Escape(description);
@@ -226,7 +226,7 @@ namespace MOMCRMConnector
                 caseXml += m_userAuth.UserId + "</ownerid>";
                 caseXml += "</incident>";
 
-                string result = crmIncident.Create(m_userAuth, caseXml);
+                crmIncident.Create(m_userAuth, caseXml);
             }
             catch (System.Web.Services.Protocols.SoapException soapEx)
             {
@@ -235,7 +235,7 @@ namespace MOMCRMConnector
             }
             catch (Exception ex)
             {
-                ErrorManager.LogError(ErrorManager.ErrorType.ERROR, "Error while creating the case in the CRM.\n CaseXml :" + caseXml + "\n" + ex.Message.ToString(), m_tracer);
+                ErrorManager.LogError(ErrorManager.ErrorType.ERROR, "Error while creating the case in the CRM.\n CaseXml :" + caseXml + "\n" + ex.Message, m_tracer);
                 throw;
             }
         }
@@ -244,7 +244,7 @@ namespace MOMCRMConnector
         {
             CRMIncident crmIncident = new CRMIncident();
             crmIncident.Credentials = System.Net.CredentialCache.DefaultCredentials;
-            crmIncident.Url = @m_settings.CRMPath + "CRMIncident.srf";
+            crmIncident.Url = m_settings.CRMPath + "CRMIncident.srf";
             //When Cancelling the case, we need first to close all the activities
             CloseAllActivitiesForCase(caseId);
             //Change the case origin for posting a ticket PSS
@@ -257,7 +257,7 @@ namespace MOMCRMConnector
         {
             CRMIncident crmIncident = new CRMIncident();
             crmIncident.Credentials = System.Net.CredentialCache.DefaultCredentials;
-            crmIncident.Url = @m_settings.CRMPath + "CRMIncident.srf";
+            crmIncident.Url = m_settings.CRMPath + "CRMIncident.srf";
             string activityXml = "<activity><activitytypecode>140</activitytypecode>";
             activityXml += "<objecttypecode>112</objecttypecode>";
             activityXml += "<objectid>" + caseId + "</objectid>";
@@ -273,7 +273,7 @@ namespace MOMCRMConnector
         {
             CRMIncident crmIncident = new CRMIncident();
             crmIncident.Credentials = System.Net.CredentialCache.DefaultCredentials;
-            crmIncident.Url = @m_settings.CRMPath + "CRMIncident.srf";
+            crmIncident.Url = m_settings.CRMPath + "CRMIncident.srf";
             //Change the case origin for posting a ticket PSS
             ChangeCaseOrigin(caseId, caseOriginCode);
             //Reactivate the case
@@ -287,7 +287,7 @@ namespace MOMCRMConnector
 
             CRMIncident crmIncident = new CRMIncident();
             crmIncident.Credentials = System.Net.CredentialCache.DefaultCredentials;
-            crmIncident.Url = @m_settings.CRMPath + "CRMIncident.srf";
+            crmIncident.Url = m_settings.CRMPath + "CRMIncident.srf";
             string columnSet = "<columnset>";
             columnSet += "<column>statecode</column>";
             columnSet += "</columnset>";
@@ -311,7 +311,7 @@ namespace MOMCRMConnector
 
             CRMIncident crmIncident = new CRMIncident();
             crmIncident.Credentials = System.Net.CredentialCache.DefaultCredentials;
-            crmIncident.Url = @m_settings.CRMPath + "CRMIncident.srf";
+            crmIncident.Url = m_settings.CRMPath + "CRMIncident.srf";
             string columnSet = "<columnset>";
             columnSet += "<column>statecode</column>";
             columnSet += "</columnset>";
@@ -337,7 +337,7 @@ namespace MOMCRMConnector
             {
                 CRMQuery crmQry = new CRMQuery();
                 crmQry.Credentials = System.Net.CredentialCache.DefaultCredentials;
-                crmQry.Url = @m_settings.CRMPath + "CRMQuery.srf";
+                crmQry.Url = m_settings.CRMPath + "CRMQuery.srf";
 
                 string query = "<fetch mapping='logical'>";
                 query += "<entity name='contract'><attribute name = 'contractid'/>";
@@ -346,7 +346,7 @@ namespace MOMCRMConnector
                 query += "<condition attribute = 'statecode' operator='eq' value='2'/>";
                 query += "</filter></entity></fetch>";
 
-                string qryResult = crmQry.ExecuteQuery(m_userAuth, query.ToString());
+                string qryResult = crmQry.ExecuteQuery(m_userAuth, query);
 
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.LoadXml(qryResult);
@@ -362,7 +362,7 @@ namespace MOMCRMConnector
             }
             catch (Exception ex)
             {
-                ErrorManager.LogError(ErrorManager.ErrorType.ERROR, ex.Message.ToString(), m_tracer);
+                ErrorManager.LogError(ErrorManager.ErrorType.ERROR, ex.Message, m_tracer);
             }
             return contractId;
         }
@@ -376,7 +376,7 @@ namespace MOMCRMConnector
             {
                 CRMQuery crmQry = new CRMQuery();
                 crmQry.Credentials = System.Net.CredentialCache.DefaultCredentials;
-                crmQry.Url = @m_settings.CRMPath + "CRMQuery.srf";
+                crmQry.Url = m_settings.CRMPath + "CRMQuery.srf";
 
                 string query = "<fetch mapping='logical'>";
                 query += "<entity name='contractdetail'><attribute name = 'contractdetailid'/>";
@@ -385,7 +385,7 @@ namespace MOMCRMConnector
                 query += "<condition attribute = 'title' operator='eq' value='" + System.Security.SecurityElement.Escape(contractLineName) + "'/>";
                 query += "</filter></entity></fetch>";
 
-                string qryResult = crmQry.ExecuteQuery(m_userAuth, query.ToString());
+                string qryResult = crmQry.ExecuteQuery(m_userAuth, query);
 
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.LoadXml(qryResult);
@@ -401,7 +401,7 @@ namespace MOMCRMConnector
             }
             catch (Exception ex)
             {
-                ErrorManager.LogError(ErrorManager.ErrorType.ERROR, ex.Message.ToString(), m_tracer);
+                ErrorManager.LogError(ErrorManager.ErrorType.ERROR, ex.Message, m_tracer);
             }
             return contractLineId;
         }
@@ -413,7 +413,7 @@ namespace MOMCRMConnector
         {
             CRMIncident crmIncident = new CRMIncident();
             crmIncident.Credentials = System.Net.CredentialCache.DefaultCredentials;
-            crmIncident.Url = @m_settings.CRMPath + "CRMIncident.srf";
+            crmIncident.Url = m_settings.CRMPath + "CRMIncident.srf";
             string incidentXml = "<incident><caseorigincode>" + caseOriginCode + "</caseorigincode></incident>";
             crmIncident.Update(m_userAuth, caseId, incidentXml);
         }
@@ -422,7 +422,7 @@ namespace MOMCRMConnector
         {
             CRMActivity crmActivity = new CRMActivity();
             crmActivity.Credentials = System.Net.CredentialCache.DefaultCredentials;
-            crmActivity.Url = @m_settings.CRMPath + "CRMActivity.srf";
+            crmActivity.Url = m_settings.CRMPath + "CRMActivity.srf";
 
             CObjectName incidentObject = new CObjectName();
             incidentObject.Id = caseId;
@@ -445,8 +445,8 @@ namespace MOMCRMConnector
             {
                 CRMActivity closeActivity = new CRMActivity();
                 closeActivity.Credentials = System.Net.CredentialCache.DefaultCredentials;
-                closeActivity.Url = @m_settings.CRMPath + "CRMActivity.srf";
-                string result = closeActivity.Cancel(m_userAuth, node.InnerText, -1);
+                closeActivity.Url = m_settings.CRMPath + "CRMActivity.srf";
+                closeActivity.Cancel(m_userAuth, node.InnerText, -1);
             }
         }
 
@@ -472,7 +472,7 @@ namespace MOMCRMConnector
                     }
                     catch (System.Exception ex)
                     {
-                        ErrorManager.LogError(ErrorManager.ErrorType.INFO, "The MOM's property " + afm.MOMField + " cannot be mapped on the CRM's property " + afm.CRMField + ". Error : " + ex.Message.ToString(), m_tracer);
+                        ErrorManager.LogError(ErrorManager.ErrorType.INFO, "The MOM's property " + afm.MOMField + " cannot be mapped on the CRM's property " + afm.CRMField + ". Error : " + ex.Message, m_tracer);
                     }
                 }
             }
