@@ -124,13 +124,13 @@ namespace MOMCRMConnector
             }
             catch (System.Web.Services.Protocols.SoapException soapEx)
             {
-                ErrorManager.LogError(ErrorManager.ErrorType.WARNING, "Error while creating the Case in the CRM : " + soapEx.Message.ToString() + " " + soapEx.Detail?.OuterXml + " Source: " + soapEx.Source, m_tracer);
+                ErrorManager.LogError(ErrorManager.ErrorType.WARNING, "Error while creating the Case in the CRM : " + soapEx.Message + " " + soapEx.Detail?.OuterXml + " Source: " + soapEx.Source, m_tracer);
                 // The CRM server refused it (a case that already exists, or none to update): the same alert would be refused again.
                 return true;
             }
             catch (Exception ex)
             {
-                ErrorManager.LogError(ErrorManager.ErrorType.WARNING, "Error while creating the Case in the CRM : " + ex.Message.ToString(), m_tracer);
+                ErrorManager.LogError(ErrorManager.ErrorType.WARNING, "Error while creating the Case in the CRM : " + ex.Message, m_tracer);
                 return false;
             }
         }
@@ -139,7 +139,7 @@ namespace MOMCRMConnector
         {
             try
             {
-                int alertResState = Convert.ToInt32(alert.ResolutionState);
+                int alertResState = alert.ResolutionState;
                 string caseId = alert.AlertId.ToString("B");
                 if (m_settings.CancelledResolutionStates.IndexOf(alertResState.ToString()) != -1)
                 {
@@ -168,13 +168,13 @@ namespace MOMCRMConnector
             }
             catch (System.Web.Services.Protocols.SoapException soapEx)
             {
-                ErrorManager.LogError(ErrorManager.ErrorType.WARNING, "Error while updating the Case in the CRM : " + soapEx.Message.ToString() + " " + soapEx.Detail?.OuterXml + " Source: " + soapEx.Source, m_tracer);
+                ErrorManager.LogError(ErrorManager.ErrorType.WARNING, "Error while updating the Case in the CRM : " + soapEx.Message + " " + soapEx.Detail?.OuterXml + " Source: " + soapEx.Source, m_tracer);
                 // The CRM server refused it (a case that already exists, or none to update): the same alert would be refused again.
                 return true;
             }
             catch (Exception ex)
             {
-                ErrorManager.LogError(ErrorManager.ErrorType.WARNING, "Error while updating the Case in the CRM : " + ex.Message.ToString(), m_tracer);
+                ErrorManager.LogError(ErrorManager.ErrorType.WARNING, "Error while updating the Case in the CRM : " + ex.Message, m_tracer);
                 return false;
             }
         }

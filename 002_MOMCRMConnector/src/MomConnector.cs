@@ -323,7 +323,7 @@ namespace MOMCRMConnector
 			catch (Exception exc)
 			{
 				ErrorManager.LogError(ErrorManager.ErrorType.WARNING ,
-                    "Error while getting the alerts : " + exc.Message.ToString(), m_tracer);
+                    "Error while getting the alerts : " + exc.Message, m_tracer);
 			}
 
             // reenable timer, unless the monitoring was stopped during this poll

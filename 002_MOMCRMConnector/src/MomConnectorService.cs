@@ -109,7 +109,7 @@ namespace MOMCRMConnector
             {
                 // Rethrowing makes the Service Control Manager report the start as failed.
                 ErrorManager.LogError(ErrorManager.ErrorType.ERROR, 
-                    "Cannot start the monitoring : " + exc.Message.ToString());
+                    "Cannot start the monitoring : " + exc.Message);
 
                 //Raise the exception upper in the call stack
                 throw exc;
@@ -136,7 +136,7 @@ namespace MOMCRMConnector
                 // A failure here is logged and rethrown, and the settings may keep IsInitialized
                 // as true.
                 ErrorManager.LogError(ErrorManager.ErrorType.ERROR, 
-                    "Cannot stop the monitoring : " + exc.Message.ToString());
+                    "Cannot stop the monitoring : " + exc.Message);
 
                 //Raise the exception upper in the call stack
                 throw exc;
@@ -159,7 +159,7 @@ namespace MOMCRMConnector
 			catch(Exception exc)
             {	
                 ErrorManager.LogError(ErrorManager.ErrorType.ERROR, 
-                    "Cannot pause the monitoring : " + exc.Message.ToString());
+                    "Cannot pause the monitoring : " + exc.Message);
 
                 //Raise the exception upper in the call stack
                 throw exc;
@@ -182,7 +182,7 @@ namespace MOMCRMConnector
 			catch (Exception exc)
             {
 				ErrorManager.LogError(ErrorManager.ErrorType.ERROR, 
-                    "Cannot resume the monitoring : " + exc.Message.ToString());
+                    "Cannot resume the monitoring : " + exc.Message);
 
 				//Raise the exception upper in the call stack
 				throw exc;

@@ -118,7 +118,7 @@ namespace MOMCRMConnector
                 else
                 {
                     ErrorManager.LogError(ErrorManager.ErrorType.ERROR,
-                        "Error at uninstallation, unable to permanently remove the MOM Connector : " + exc.Message.ToString());
+                        "Error at uninstallation, unable to permanently remove the MOM Connector : " + exc.Message);
                 }
             }
    
