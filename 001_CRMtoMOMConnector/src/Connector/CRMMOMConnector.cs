@@ -364,18 +364,18 @@ namespace CRMtoMOMConnector.Connector
 					{
 						case (int)StatusCode.InProgress:
 							update.ResolutionStateUseExisting = false;
-							update.ResolutionState = Byte.Parse(connectorSettingManager.GetValue("CRMtoMOM","AcknowledgeResolutionState"));;
+							update.ResolutionState = Byte.Parse(connectorSettingManager.GetValue("CRMtoMOM","AcknowledgeResolutionState"));
 							break;
 						case (int)StatusCode.ProblemSolved:
 							update.ResolutionStateUseExisting = false;
-							update.ResolutionState = Byte.Parse(connectorSettingManager.GetValue("CRMtoMOM","ResolvedResolutionState"));;
+							update.ResolutionState = Byte.Parse(connectorSettingManager.GetValue("CRMtoMOM","ResolvedResolutionState"));
 							update.CustomField3UseExisting = false;
 							// For solved cases, CustomField3 also records the owner's name.
 							update.CustomField3 = getUserFullNameByID(ownerId);
 							break;
 						case (int)StatusCode.Canceled:
 							update.ResolutionStateUseExisting = false;
-							update.ResolutionState = Byte.Parse(connectorSettingManager.GetValue("CRMtoMOM","CanceledResolutionState"));;
+							update.ResolutionState = Byte.Parse(connectorSettingManager.GetValue("CRMtoMOM","CanceledResolutionState"));
 							break;				
 						default:
 							break;				
@@ -409,10 +409,10 @@ namespace CRMtoMOMConnector.Connector
 				{				
 					AlertUpdate update = CreateAndInitUpdateAlert(ObjectId);
 					update.CustomField1UseExisting = false;
-					update.CustomField1 = connectorSettingManager.GetValue("CRMtoMOM","DeletedStatusReason");;
+					update.CustomField1 = connectorSettingManager.GetValue("CRMtoMOM","DeletedStatusReason");
 					update.ResolutionStateUseExisting = false;
 					update.ResolutionState = Byte.Parse( connectorSettingManager.GetValue("CRMtoMOM","DeletedResolutionState"));
-					UpdateAlertsResults results = results = momConnector.UpdateAlert(update);					
+					UpdateAlertsResults results = momConnector.UpdateAlert(update);					
 					if(results.FailedUpdatedAlerts.Length != 0)
 					{							
 						logger.Log("CRMMOMConnector exception at OnPostDeleteIncident UpdateFailed : " + results.FailedUpdatedAlerts[0].Error.ToString());						
@@ -632,11 +632,10 @@ namespace CRMtoMOMConnector.Connector
 			CRMNotesManager noteIns = new CRMNotesManager();
 			noteIns.Credentials     = CredentialCache.DefaultCredentials;
 			noteIns.Url             = strDir + "CRMNotesManager.srf";
-			string id               = noteID;
 			try
 			{
 				CUserAuth userAuth      = bizUser.WhoAmI();
-				noteIns.Retrieve(userAuth, id ,"");				
+				noteIns.Retrieve(userAuth, noteID ,"");				
 			}
 			catch(SoapException inner)
 			{
@@ -660,11 +659,9 @@ namespace CRMtoMOMConnector.Connector
 				inc.Credentials = CredentialCache.DefaultCredentials; 
 				inc.Url = strDir + "CRMIncident.srf";
 				
-				String incident = CRMIncidentID;
-				
 				try
 				{
-					logger.Log("ISIncident userAuth :" + userAuth.UserId + " strIncidentId :" + incident); 
+					logger.Log("ISIncident userAuth :" + userAuth.UserId + " strIncidentId :" + CRMIncidentID); 
 
 
 					// Only caseorigincode is requested, to keep the retrieve small.
@@ -676,7 +673,7 @@ namespace CRMtoMOMConnector.Connector
 						
 
 
-					string IncidentXml = inc.Retrieve(userAuth, incident, dsColumns);
+					string IncidentXml = inc.Retrieve(userAuth, CRMIncidentID, dsColumns);
 					int caseorigin = int.Parse(connectorSettingManager.GetValue("CRMtoMOM","CaseOriginMOMConnector"));
 					XmlDocument doc = new XmlDocument();
 					doc.LoadXml(IncidentXml);
@@ -715,14 +712,11 @@ namespace CRMtoMOMConnector.Connector
 			inc.Credentials = CredentialCache.DefaultCredentials; 
 			inc.Url = strDir + "CRMIncident.srf";
 				
-			String incident = IncidentID;
-				
 			try
 			{
 				// An empty column set is passed, which the full-record reads in
 				// OnPostUpdateIncident depend on.
-				string incidentXml = inc.Retrieve(userAuth, incident, "");
-				return incidentXml;
+				return inc.Retrieve(userAuth, IncidentID, "");
 			}
 			catch(SoapException sx)
 			{
@@ -739,11 +733,9 @@ namespace CRMtoMOMConnector.Connector
 			CRMNotesManager noteIns = new CRMNotesManager();
 			noteIns.Credentials     = CredentialCache.DefaultCredentials;
 			noteIns.Url             = strDir + "CRMNotesManager.srf";
-			string id               = noteID;
 			try
 			{
-				string noteXml = noteIns.Retrieve(userAuth, id ,"");	
-				return noteXml;
+				return noteIns.Retrieve(userAuth, noteID ,"");
 			}
 			catch(SoapException sx)
 			{
@@ -762,11 +754,9 @@ namespace CRMtoMOMConnector.Connector
 			act.Url         = strDir + "CRMActivity.srf";
 
 			string activityTypeName;
-			string activityId = ActivityID;
 			try
 			{
-				string actXml = act.Retrieve(userAuth, activityId , out activityTypeName);	
-				return actXml;
+				return act.Retrieve(userAuth, ActivityID , out activityTypeName);
 			}
 			catch(SoapException sx)
 			{
@@ -791,17 +781,15 @@ namespace CRMtoMOMConnector.Connector
 			
 			try              
 			{   
-				String id = userID;
-
 				String columns;
 				columns = "<columnset>";
 				columns+= "<column>fullname</column>";
 				columns+= "</columnset>";	
 	            
-				String temp = user.Retrieve(userAuth,id, columns);
+				String userXml = user.Retrieve(userAuth,userID, columns);
 
 				XmlDocument doc = new XmlDocument();
-				doc.LoadXml(temp);
+				doc.LoadXml(userXml);
 	        
 				return doc.SelectNodes(@".//fullname")[0].InnerText;
 	            
