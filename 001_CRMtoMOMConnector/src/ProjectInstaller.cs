@@ -91,10 +91,10 @@ namespace CRMtoMOMConnector
 					}
 					else
 					{
-						CRMtoMOMConnector.Logger.EventViewerLog EvlgCwEvent = new Logger.EventViewerLog();
+						CRMtoMOMConnector.Logger.EventViewerLog eventViewer = new Logger.EventViewerLog();
 						// Other failures are logged and uninstall continues, so a server that
 						// cannot be reached does not block removal.
-						EvlgCwEvent.Log("CRMMOMConnector Exception at Unregistering the connector : " + rcex.Message);
+						eventViewer.Log("CRMMOMConnector Exception at Unregistering the connector : " + rcex.Message);
 					}
 				}			
 			}
