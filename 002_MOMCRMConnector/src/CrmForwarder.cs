@@ -52,36 +52,36 @@ namespace MOMCRMConnector
 
         public void ForwardNewAlerts(Alert[] alerts)
         {
-            Guid[] anGuid = new Guid[alerts.Length];
+            Guid[] ackIds = new Guid[alerts.Length];
             int i = 0;
             foreach (Alert alert in alerts)
             {
                 // An alert that CRM could not take is not acknowledged, so it is forwarded again.
                 if (CreateNewAlert(alert))
                 {
-                    anGuid[i] = alert.AckId;
+                    ackIds[i] = alert.AckId;
                     i++;
                 }
             }
-            Array.Resize(ref anGuid, i);
-            m_mcf.AckData(new Guid(m_settings.McfRegistrationID), anGuid);
+            Array.Resize(ref ackIds, i);
+            m_mcf.AckData(new Guid(m_settings.McfRegistrationID), ackIds);
         }
 
         public void ForwardUpdatedAlerts(Alert[] alerts)
         {
-            Guid[] anGuid = new Guid[alerts.Length];
+            Guid[] ackIds = new Guid[alerts.Length];
             int i = 0;
             foreach (Alert alert in alerts)
             {
                 // An alert that CRM could not take is not acknowledged, so it is forwarded again.
                 if (UpdateAlert(alert))
                 {
-                    anGuid[i] = alert.AckId;
+                    ackIds[i] = alert.AckId;
                     i++;
                 }
             }
-            Array.Resize(ref anGuid, i);
-            m_mcf.AckData(new Guid(m_settings.McfRegistrationID), anGuid);
+            Array.Resize(ref ackIds, i);
+            m_mcf.AckData(new Guid(m_settings.McfRegistrationID), ackIds);
         }
 
         public bool CreateNewAlert(Alert alert)
@@ -179,16 +179,16 @@ namespace MOMCRMConnector
             }
         }
 
-        private CrmForwarder.PriorityCode GetPriorityCodeFromSeverity(Severity severity)
+        private PriorityCode GetPriorityCodeFromSeverity(Severity severity)
         {
             if (Severity.Critical == severity || Severity.Error == severity || Severity.Warning == severity)
-                return CrmForwarder.PriorityCode.High;
+                return PriorityCode.High;
             else if (Severity.Information == severity || Severity.FailureAudit == severity)
-                return CrmForwarder.PriorityCode.Normal;
+                return PriorityCode.Normal;
             else if (Severity.Success == severity || Severity.SuccessAudit == severity)
-                return CrmForwarder.PriorityCode.Low;
+                return PriorityCode.Low;
             else
-                return CrmForwarder.PriorityCode.Low;
+                return PriorityCode.Low;
         }
     }
 }
