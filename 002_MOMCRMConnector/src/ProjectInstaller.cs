@@ -96,14 +96,14 @@ namespace MOMCRMConnector
 
 
             // get access to MCF
-            FrameworkWebServiceProxy m_connectorWebService = new 
+            FrameworkWebServiceProxy connectorWebService = new 
                 FrameworkWebServiceProxy(settings.McfWebServiceUri);
 
             try
             {
                 // Cleanup removes the framework registration; if it is still initialized, it is
                 // uninitialized first and then cleaned up.
-                m_connectorWebService.Cleanup(new Guid(settings.McfRegistrationID));                
+                connectorWebService.Cleanup(new Guid(settings.McfRegistrationID));                
             }
             catch (Exception exc)
             {
@@ -112,8 +112,8 @@ namespace MOMCRMConnector
                 if ( exc.Message.IndexOf(ErrorAlreadyInitialized) >= 0 )
                 {
                     // A failure in this retry is not caught and aborts the uninstall.
-                    m_connectorWebService.Uninitialize( new Guid(settings.McfRegistrationID), m_changeFlags ); 
-                    m_connectorWebService.Cleanup(new Guid(settings.McfRegistrationID));
+                    connectorWebService.Uninitialize( new Guid(settings.McfRegistrationID), m_changeFlags ); 
+                    connectorWebService.Cleanup(new Guid(settings.McfRegistrationID));
                 }
                 else
                 {
